@@ -1,19 +1,10 @@
-using Telvirex.TWS.FileConverter;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
-using Telvirex.TWS.Logger;
-using Telvirex.TWS.CTIDispatchServices.API;
-using Telvirex.TWS.Constants;
 using Telvirex.TWS.GenericClass;
 
 using System.Collections;
-using Telvirex.TWS.Database;
-using Telvirex.TWS.Context;
-using Telvirex.BL.Application;
-using Telvirex.BL.Models;
-using Telvirex.BL.ReceptionServices.Entities;
 
 
 namespace Telvirex.TWS.MediaService

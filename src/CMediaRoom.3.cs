@@ -5,13 +5,11 @@ using System.Threading;
 using TWS_Logger;
 using TWS_Constants;
 using Telvirex.TWS.MediaService;
-using TWS_GenericInterfaces.GenericInterfaces;
 using System.Runtime.Remoting.Lifetime;
 using System.Text.RegularExpressions;
 using System.Net.Sockets;
 using Microsoft.Win32;
 using System.Security.Cryptography;
-using TWS_GenericMediaControlInterface;
 using TWS_Context;
 using TWS_ApplicationsController;
 

@@ -7,10 +7,8 @@ using System.IO;
 
 using Telvirex.TWS.GenericClass;
 using TWS_Constants;
-using TWS_Database;
 using TWS_Context;
 using TWS_Logger;
-using TWS_GenericMediaControlInterface;
 using TWS_ApplicationsController;
 using TWS_Interfaces;
 using Telvirex.TWS.Tools;

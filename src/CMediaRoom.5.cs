@@ -4,15 +4,8 @@ using System.Threading;
 using Telvirex.TWS.GenericClass;
 using TWS_Constants;
 using TWS_Context;
-using TWS_GenericServicesClass;
-using Telvirex.TWS.MediaService.MediaDevice;
-using TWS_GenericMediaControlInterface;
 using System.Runtime.Remoting;
-using TWS_Database.DataBaseInterface;
 using TWS_Logger;
-using TWS_FileConverter;
-using Telvirex.TWS.CNFControllers;
-using TWS_Database.DataBaseInterface.Objects;
 
 namespace Telvirex.TWS.MediaService
 {

@@ -8,19 +8,12 @@
  * StartPlay and StartRecord stop each other before starting. Results are integer codes where E_OK
  * is success, and caught exceptions become E_FAIL or -1.
  */
-using Telvirex.TWS.Context;
-using Telvirex.TWS.Database;
 using Telvirex.TWS.GenericClass;
-using Telvirex.TWS.Interfaces;
-using Telvirex.TWS.ScriptGears;
-using Telvirex.TWS.ScriptManager;
-using Telvirex.TWS.Statistics;
 using Telvirex.TWS.Tools;
 using System;
 using System.IO;
 using System.Threading;
 using TWS_Constants;
-using TWS_Database;
 using TWS_Logger;
 
 namespace Telvirex.TWS.MediaService

@@ -3,10 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using TWS_Constants;
-using Telvirex.TWS.Context;
 using Telvirex.TWS.GenericClass;
-using TWS_Database;
-using TWS_GenericServicesClass;
 using TWS_Interfaces;
 using TWS_Logger;
 

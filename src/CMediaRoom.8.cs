@@ -1,6 +1,4 @@
-using Telvirex.TWS.FileConverter;
 using Telvirex.TWS.GenericClass;
-using Telvirex.TWS.GenericServicesClass;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;

@@ -6,7 +6,6 @@ using System.Runtime.Remoting.Lifetime;
 using Telvirex.TWS.GenericClass;
 using TWS_Constants;
 using TWS_Context;
-using TWS_Database;
 using TWS_Logger;
 using TWS_ApplicationsController;
 using System.Linq;

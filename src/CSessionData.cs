@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Telvirex.TWS.Database;
 using Telvirex.TWS.GenericClass;
-using Telvirex.TWS.GenericServicesClass;
 using TWS_Logger;
 
 namespace Telvirex.TWS.MediaService

@@ -15,7 +15,6 @@ using TWS_Constants;
 using System.Timers;
 using TWS_Context;
 using TWS_Logger;
-using TWS_Database;
 using System.Text.RegularExpressions;
 
 namespace Telvirex.TWS.MediaService
