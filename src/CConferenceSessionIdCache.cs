@@ -166,10 +166,9 @@ namespace Telvirex.TWS.MediaService
                     var guidPrivate = Guid.NewGuid();
                     result = guidPrivate.ToString();
                     Instance[conferenceId].ConferenceIDPrivate = result;
-                    // The key already exists at this point, so Add does not build a new entry and
-                    // the private flag passed here does not change the stored entry. It only makes
-                    // sure the room dictionary exists.
-                    Add(domainGuid, conferenceId, string.Empty, true);
+                    // The private id becomes a private conference of the domain in the cache, so
+                    // it can be flagged created and joined (media id "-1").
+                    Add(domainGuid, result, string.Empty, true);
                 }
             }
             ClTrace.WriteLine("ConfId={0} - ConferenceIDPrivate={1}", conferenceId, result);

@@ -219,8 +219,12 @@ namespace Telvirex.TWS.MediaService
                                         this.AvoidMediaDeviceDialog(ccoList[0]);
                                         mdevt = new CGenericMediaDeviceEvent(true, EGenericMediaDeviceEventType.CALL, ccoList[0]);
                                         var activeConnection = CGenericCCo.GetActiveConnection(ccoList[0]);
-                                        QueueCallEvent(mdevt);
+                                        // As for Delivering: the CCo is current before its event is
+                                        // queued, and the waiters are woken once it is queued.
                                         onCCoActive(ccoList[0]);
+                                        QueueCallEvent(mdevt);
+                                        _evtInternalCallEvent.Set();
+                                        _evtANYEvent.Set();
                                         break;
                                     }
                                 case ECCoState.Active:
@@ -327,6 +331,12 @@ namespace Telvirex.TWS.MediaService
                             // nested one finishes.
                             Thread.Sleep(500);
                             OnMediaDeviceEvent(genericlMediaEvt2);
+                            break;
+                        }
+                    case EGenericVoiceEvent.gen_EVENT_VOICE_CHANNEL_ERROR:
+                        {
+                            QueueVoiceEvent(genericMediaEvt);
+                            _evtVoiceEvent.Set();
                             break;
                         }
                 }

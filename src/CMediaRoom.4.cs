@@ -268,6 +268,7 @@ namespace Telvirex.TWS.MediaService
                             }
                         }
                     }
+                    _lastRecordDuration = Convert.ToInt32(dateRecordDuration.TotalMilliseconds);
                     // Signalled before the source file is deleted, so anyone waiting on conversion
                     // is released as soon as the converted file is written.
                     _evtRecordConverted.Set();
@@ -286,7 +287,6 @@ namespace Telvirex.TWS.MediaService
                         TWS_Logger.CLogger.Error(ex);
                     }
                     _currentFileRecorded = string.Empty;
-                    _lastRecordDuration = Convert.ToInt32(dateRecordDuration.TotalMilliseconds);
                     TWS_Logger.ClTrace.WriteLine("_lastRecordDuration = " + _lastRecordDuration + " ms");
                 }
                 TWS_Logger.ClTrace.WriteLine("evtVoiceEvent.SET()");

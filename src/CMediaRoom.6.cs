@@ -641,7 +641,7 @@ namespace Telvirex.TWS.MediaService
                 //Erreur : "aucun call en cours"
                 if (IsCurrentCCOFree)
                 {
-                    retValue = (int)TWSErrorCode.E_NOCALLPENDING;
+                    return (int)TWSErrorCode.E_NOCALLPENDING;
                 }
 
                 TWS_Logger.ClTrace.WriteLine("({1}, {2}) from device {0}", _deviceNumber, audioFileName,

@@ -226,7 +226,7 @@ namespace Telvirex.TWS.MediaService
                 string cNber = "";
                 string c2Nber = "";
                 string deviceNber = "";
-                string domainGuid = "";
+                string domainGuid = null;
                 foreach (KeyValuePair<string, CSessionData> entry in this)
                 {
                     // Normalized numbers are reused while consecutive entries share a domain.
