@@ -32,7 +32,11 @@ namespace TWS_Logger
             {
                 try
                 {
-                    File.AppendAllText(_fileName, line + Environment.NewLine);
+                    // shared for reading and writing, so that a reader of the trace never makes a line fail
+                    using (StreamWriter writer = new StreamWriter(new FileStream(_fileName, FileMode.Append, FileAccess.Write, FileShare.ReadWrite | FileShare.Delete)))
+                    {
+                        writer.WriteLine(line);
+                    }
                 }
                 catch (IOException)
                 {

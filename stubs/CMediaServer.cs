@@ -283,21 +283,6 @@ namespace Telvirex.TWS.MediaService
 
         #region Connections
 
-        /// <summary>
-        /// The network closed the connection (the call hung up): a play or a record running on it
-        /// ends as at a stop, and it leaves its conference.
-        /// </summary>
-        public void ReleaseConnection(string connectionId)
-        {
-            ClTrace.WriteLine("CMediaServer->ReleaseConnection({0})", connectionId);
-            StopCurrentPlay(connectionId);
-            StopCurrentRecord(connectionId);
-            lock (_lock)
-            {
-                _conferenceOfConnection.Remove(connectionId);
-            }
-        }
-
         public int MuteMicrophone(string conferenceId, bool mute)
         {
             return SetFlag(_mutedMicrophones, conferenceId, mute, "MuteMicrophone");

@@ -30,7 +30,8 @@ namespace Telvirex.TWS.MediaService
         private readonly Dictionary<string, CGenericCCo> _calls = new Dictionary<string, CGenericCCo>();
         private readonly HashSet<string> _noAnswer = new HashSet<string>();
         private readonly BlockingCollection<Action> _events = new BlockingCollection<Action>();
-        private int _lastId;
+        // one count for all simulators, as a switch never gives a call id or call-log id twice
+        private static int _lastId;
 
         #endregion
 
@@ -333,7 +334,7 @@ namespace Telvirex.TWS.MediaService
         {
             CGenericCCo cco = new CGenericCCo();
             cco.m_Id = Guid.NewGuid().ToString();
-            cco.m_ccoId = "CCO" + (++_lastId);
+            cco.m_ccoId = "CCO" + Interlocked.Increment(ref _lastId);
             cco.m_ccoState = state;
             cco.m_ccoType = type;
             cco.m_Connections = new CGenericConnection[0];
@@ -348,8 +349,9 @@ namespace Telvirex.TWS.MediaService
         {
             CDevice dev = _devices[device];
             CContact known = CContext.Controllers.Contacts.GetByPhoneNumber(number, dev.DomainGuid).FirstOrDefault();
-            CGenericConnection conn = new CGenericConnection(dev.DomainGuid, dev.Guid, "C" + (++_lastId));
-            conn.m_callLogId = "LOG" + _lastId;
+            int id = Interlocked.Increment(ref _lastId);
+            CGenericConnection conn = new CGenericConnection(dev.DomainGuid, dev.Guid, "C" + id);
+            conn.m_callLogId = "LOG" + id;
             conn.m_deviceNumber = device;
             conn.m_connectionDirection = direction;
             conn.m_mediaType = type;

@@ -314,7 +314,7 @@ namespace MediaService.Tests
         // ---------------------------------------------------------------- job 20: event queue
 
         [Fact]
-        public void EventQueueReplaysRecentEventsToANewSessionAndDropsThemAfterOneSecond()
+        public void Job20_EventQueueReplaysRecentEventsToANewSessionAndDropsThemAfterOneSecond()
         {
             var queue = new EventQueue<CGenericMediaDeviceEvent>("test", "dev-q");
             queue.Register("dev-q", "s1");

@@ -189,7 +189,8 @@ namespace MediaService.Tests
             Assert.Equal(0, r1.MakeCallWaitForEstablished("0612345678", 4000));
             Thread.Sleep(1100);
             Assert.Equal(0, r1.ConsultationCallActiveAndWaitForDelivered("1001", 4000));
-            Assert.Equal(2, r1.GetCurrentCco().CountConnections());
+            // the wait can return as soon as the event is queued, before the room makes its call current
+            Assert.True(WaitUntil(() => r1.GetCurrentCco().CountConnections() == 2));
             Assert.True(WaitUntil(() => r1.ConnectionState == EConnectionState.Established));
             Assert.Equal(0, r1.ConferenceCallActive());
             Assert.True(WaitUntil(() => r1.GetCurrentCco().m_Connections.All(c => c.m_currentState == EConnectionState.Established)));

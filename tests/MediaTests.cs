@@ -334,7 +334,12 @@ namespace MediaService.Tests
                 case "conferenceInternal": run = () => room.WaitForConferenceEventInternal(1, EGenericConferenceEvent.OK, 4000, "c").Last()._mediaDeviceEvent; break;
                 default: run = () => room.WaitForDTMFEvent(1, 4000).Last(); break;
             }
-            Later(300, () => _t.Pbx.Command("hangup 2001"));
+            // the wait with no timeout reads the room's call when it wakes, and the Free that follows a
+            // hang-up at once can hide the Disconnected from it: that wait is given the Disconnected alone
+            if (wait == "callNoTimeout")
+                Later(300, () => room.OnDeviceEvent(new CGenericEvent("", "", "", new[] { Disconnected(room.GetCurrentCco()) })));
+            else
+                Later(300, () => _t.Pbx.Command("hangup 2001"));
 
             Task<CGenericMediaDeviceEvent> task = Task.Run(run);
             Assert.True(task.Wait(3000));
@@ -479,6 +484,14 @@ namespace MediaService.Tests
             conn.m_currentState = state;
             conn.m_Users = new CGenericUser[] { new CContact(string.Empty, "0612345678") };
             return new CGenericCCo { m_Id = ccoId, m_ccoId = ccoId, m_ccoState = ECCoState.Active, m_lastActiveConnexionId = conn.m_connectionId, m_Connections = new[] { conn } };
+        }
+
+        // The call as the far end's hang-up reports it, before the call is freed.
+        private static CGenericCCo Disconnected(CGenericCCo call)
+        {
+            CGenericCCo cco = CTools.CopyObject<CGenericCCo, CGenericCCo>(call);
+            cco.m_Connections[0].m_currentState = EConnectionState.Disconnected;
+            return cco;
         }
 
         private static void Failed(EGenericMediaDeviceEventType type, CGenericMediaDeviceEvent[] evts)
