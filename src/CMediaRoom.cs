@@ -853,6 +853,14 @@ namespace Telvirex.TWS.MediaService
         #endregion
 
         /// <summary>
+        /// No lease: a published room stays published for the life of the service.
+        /// </summary>
+        public override object InitializeLifetimeService()
+        {
+            return null;
+        }
+
+        /// <summary>
         /// The monitor is shut down only for the generic protocol. Other protocols do nothing here.
         /// </summary>
         public void ShutDown()

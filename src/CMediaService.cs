@@ -1,7 +1,7 @@
 /*
  * The start of the media service: loads the data file, creates the PBX and media-server
- * stand-ins, one media room per device, publishes the rooms with .NET Remoting on 127.0.0.1, then
- * reads console lines for the PBX stand-in until end of input or "quit".
+ * stand-ins, one media room per device, publishes the rooms and the session service with .NET
+ * Remoting on 127.0.0.1, then reads console lines for the PBX stand-in until end of input or "quit".
  */
 using System;
 using System.Collections;
@@ -11,7 +11,6 @@ using System.Linq;
 using System.Runtime.Remoting;
 using System.Runtime.Remoting.Channels;
 using System.Runtime.Remoting.Channels.Tcp;
-using System.Runtime.Remoting.Lifetime;
 
 using Telvirex.TWS.GenericClass;
 using TWS_Context;
@@ -30,15 +29,14 @@ namespace Telvirex.TWS.MediaService
             CPbxSimulator pbx = new CPbxSimulator();
             List<CMediaRoom> rooms = CreateRooms(pbx);
 
-            // Leases that do not expire: a room stays published for the life of the service.
-            LifetimeServices.LeaseTime = TimeSpan.Zero;
             Hashtable properties = new Hashtable { { "port", CContext.Data.Port }, { "bindTo", "127.0.0.1" } };
             ChannelServices.RegisterChannel(new TcpChannel(properties, null, new BinaryServerFormatterSinkProvider { TypeFilterLevel = System.Runtime.Serialization.Formatters.TypeFilterLevel.Full }), false);
             foreach (CMediaRoom room in rooms)
             {
                 RemotingServices.Marshal(room, "MediaRoom" + room._deviceNumber);
             }
-            Console.WriteLine("MediaService ready: {0} rooms at tcp://127.0.0.1:{1}/MediaRoom<device>", rooms.Count, CContext.Data.Port);
+            RemotingServices.Marshal(new CSessionService(rooms), "Sessions");
+            Console.WriteLine("MediaService ready: {0} rooms at tcp://127.0.0.1:{1}/MediaRoom<device>, sessions at /Sessions", rooms.Count, CContext.Data.Port);
 
             string line;
             while ((line = Console.ReadLine()) != null && line.Trim() != "quit")

@@ -6,6 +6,7 @@ using System.Net.Sockets;
 using System.Runtime.Remoting.Channels;
 using System.Runtime.Remoting.Channels.Tcp;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using Telvirex.TWS.MediaService;
 using TWS_Constants;
@@ -69,19 +70,55 @@ namespace MediaService.Tests
                     service.BeginOutputReadLine();
                     Assert.True(WaitUntil(() => text().Contains("MediaService ready: 6 rooms at tcp://127.0.0.1:" + port + "/"), 20000), text());
 
+                    DateTime ready = DateTime.Now;
                     ChannelServices.RegisterChannel(channel, false);
-                    var room = (CMediaRoom)Activator.GetObject(typeof(CMediaRoom), "tcp://127.0.0.1:" + port + "/MediaRoom2401");
+                    string url = "tcp://127.0.0.1:" + port + "/";
+                    var sessions = (CSessionService)Activator.GetObject(typeof(CSessionService), url + "Sessions");
+                    Assert.Equal("", sessions.GetNewSessionId("9999", "user-1", true));
+                    string key = sessions.GetNewSessionId("2401", "user-1", true);
+                    var room = (CMediaRoom)Activator.GetObject(typeof(CMediaRoom), url + "MediaRoom2401");
                     Assert.StartsWith("4-2401-", room.GetNewId());
                     room.IsDeviceBooked = true;
-                    room.StartDeviceMonitorEvent("start-user");
                     Assert.Equal(0, room.MakeCallWaitForEstablished("0612345678", 5000));
-                    Assert.True(WaitUntil(() => text().Contains("to user start-user"), 3000), text());
+                    // the call's events go to the session's user
+                    Assert.True(WaitUntil(() => text().Contains("to user user-1 (session " + key + ")"), 3000), text());
                     Assert.Equal(0, room.ClearConnectionActive());
                     Assert.True(WaitUntil(() => room.IsCurrentCCOFree, 5000));
 
+                    // the accept filter is kept in the session: a call from another number is rejected
+                    room.AcceptFrom = "0612345678";
+                    Assert.Equal("0612345678", room.AcceptFrom);
                     service.StandardInput.WriteLine("call 0145678901 2401");
+                    Assert.True(WaitUntil(() => Regex.Matches(text(), "to user user-1 \\(session " + key + "\\).*0145678901\\]").Count == 2, 5000), text());
+                    Assert.True(room.IsCurrentCCOFree);
+                    service.StandardInput.WriteLine("call 0612345678 2401");
                     Assert.True(WaitUntil(() => room.CCoState == ECCoState.Delivering, 5000));
-                    Assert.Contains("from 0145678901 to 2401", text());
+                    Assert.Contains("from 0612345678 to 2401", text());
+                    service.StandardInput.WriteLine("hangup 2401");
+
+                    // the voice-mail room's own session: its script records the caller
+                    string mailDir = Path.Combine(dir, "TWS_Data", "TWS_MailServer", "2101");
+                    if (Directory.Exists(mailDir))
+                    {
+                        Directory.Delete(mailDir, true);
+                    }
+                    Assert.NotEqual("", sessions.GetNewSessionId("2101", "user-2", false));
+                    var mail = (CMediaRoom)Activator.GetObject(typeof(CMediaRoom), url + "MediaRoom2101");
+                    mail.IsDeviceBooked = true;
+                    mail.SetDeviceScript(EScriptStartEvent.OnCIN, EScriptType.TWS_Script, "TWS_MailServerMainScript");
+                    service.StandardInput.WriteLine("call 0612345678 2101");
+                    Assert.True(WaitUntil(() => mail.CCoState == ECCoState.Delivering, 5000));
+                    Assert.Equal(0, mail.AnswerCallQueued());
+                    Assert.True(WaitUntil(() => mail.CurrentWork == EDeviceWorkType.RECORD, 5000), text());
+                    Thread.Sleep(1000);
+                    service.StandardInput.WriteLine("dtmf 2101 #");
+                    Assert.True(WaitUntil(() => mail.IsCurrentCCOFree && mail.CanStartScript, 8000), text());
+                    // one message of about a second (8 kHz, 16 bits)
+                    Assert.InRange(new FileInfo(Assert.Single(Directory.GetFiles(mailDir))).Length, 16000, 64000);
+
+                    // a room first called after the lease manager's first poll is still published
+                    Thread.Sleep(Math.Max(0, 12000 - (int)(DateTime.Now - ready).TotalMilliseconds));
+                    Assert.StartsWith("4-2301-", ((CMediaRoom)Activator.GetObject(typeof(CMediaRoom), url + "MediaRoom2301")).GetNewId());
 
                     service.StandardInput.WriteLine("quit");
                     Assert.True(service.WaitForExit(15000));
