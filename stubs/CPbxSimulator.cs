@@ -369,7 +369,7 @@ namespace Telvirex.TWS.MediaService
         /// </summary>
         private void Drop(string device, CGenericCCo cco, CGenericConnection conn, bool byFarEnd)
         {
-            conn.m_currentState = byFarEnd || cco.m_Connections.Length == 1 ? EConnectionState.Disconnected : EConnectionState.CONNECTION_FREE;
+            conn.m_currentState = byFarEnd || cco.m_Connections.Length == 1 ? EConnectionState.Disconnected : EConnectionState.Idle;
             if (byFarEnd)
             {
                 conn.m_currentReason = EStateReason.eDisconnected;
@@ -396,7 +396,7 @@ namespace Telvirex.TWS.MediaService
             cco.m_ccoState = ECCoState.Free;
             foreach (CGenericConnection conn in cco.m_Connections)
             {
-                conn.m_currentState = EConnectionState.CONNECTION_FREE;
+                conn.m_currentState = EConnectionState.Idle;
             }
             Send(device, cco);
         }

@@ -404,6 +404,23 @@ namespace MediaService.Tests
             Assert.False(room.IsCurrentCCOFree);
         }
 
+        [Fact]
+        public void AfterAVideoCallTurnedAudioANewVideoCallIsPlaced()
+        {
+            CMediaRoom room = _t.Booked("2001");
+            room.StartDeviceMonitorEvent("user-2001");
+            room.OnDeviceEvent(new CGenericEvent("", "", "", new[] { VideoCCo(room, "V1", EConnectionState.Established) }));
+            CGenericCCo audio = VideoCCo(room, "V1", EConnectionState.Established);
+            audio.m_Connections[0].m_mediaType = EMediaType.Audio;
+            room.OnDeviceEvent(new CGenericEvent("", "", "", new[] { audio }));
+
+            // the fake free of the video side ends its video work, and the room lets it go 1 s later
+            Assert.True(SentWithin(EGenericMediaDeviceEventType.CONFERENCE + " " + EGenericConferenceEvent.DisConnected, 1000));
+            Thread.Sleep(1100);
+            Assert.Equal(0, room.MakeCallVideo("1001", EMediaType.Video, ""));
+            Assert.True(Until(() => room.VideoCCoState == ECCoState.Active, 3000));
+        }
+
         #endregion
 
         #region No call, no media control
