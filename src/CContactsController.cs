@@ -12,13 +12,13 @@ namespace TWS_Context
         #region Methods
 
         /// <summary>
-        /// The number comes as the PBX gives it and is compared in the caller's form of the
-        /// domain's dialing plan. Contacts of the domain and contacts without a domain match; with
-        /// inDomainOnly false, those of every domain do.
+        /// The number comes in the caller's form of the domain's dialing plan and is compared as
+        /// it is, separators aside. Contacts of the domain and contacts without a domain match;
+        /// with inDomainOnly false, those of every domain do.
         /// </summary>
         public CContact[] GetByPhoneNumber(string phoneNumber, string domainGuid, bool inDomainOnly = true)
         {
-            string number = CContext.Controllers.DialingPlan.NormalizeNumberFromPbxToCaller(domainGuid, phoneNumber);
+            string number = CDialingPlanController.Clean(phoneNumber ?? string.Empty);
             return CContext.Data.Contacts
                 .Where(c => c.Number == number
                     && (!inDomainOnly || string.IsNullOrEmpty(c.DomainGuid) || CParametersController.Same(c.DomainGuid, domainGuid)))

@@ -49,7 +49,7 @@ namespace TWS_Context
         /// <summary>
         /// Drops the separators people write in numbers (spaces, dots, dashes, slashes, brackets).
         /// </summary>
-        private static string Clean(string number)
+        internal static string Clean(string number)
         {
             return Regex.Replace(number, @"[\s./()-]", string.Empty);
         }

@@ -348,7 +348,7 @@ namespace Telvirex.TWS.MediaService
         private CGenericConnection AddLeg(CGenericCCo cco, string device, string number, EConnectionDirection direction, EMediaType type)
         {
             CDevice dev = _devices[device];
-            CContact known = CContext.Controllers.Contacts.GetByPhoneNumber(number, dev.DomainGuid).FirstOrDefault();
+            CContact known = CContext.Controllers.Contacts.GetByPhoneNumber(CContext.Controllers.DialingPlan.NormalizeNumberFromPbxToCaller(dev.DomainGuid, number), dev.DomainGuid).FirstOrDefault();
             int id = Interlocked.Increment(ref _lastId);
             CGenericConnection conn = new CGenericConnection(dev.DomainGuid, dev.Guid, "C" + id);
             conn.m_callLogId = "LOG" + id;

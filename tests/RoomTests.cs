@@ -344,6 +344,8 @@ namespace MediaService.Tests
             Assert.True(WaitUntil(() => room.CanStartScript && room.IsCurrentCCOFree, 8000));
 
             Assert.Single(Directory.GetFiles(dir, "0612345678_*.wav"));
+            // the caller, Bob, is found in the contacts by the room and by the PBX
+            Assert.Contains(";User1Guid=c0e1a2b3-0000-4000-8000-000000000002;User2Guid=;UserGuid=c0e1a2b3-0000-4000-8000-000000000002;", Trace());
             Assert.Matches("PlayMedia\\([^,]+, [^)]*TWS_MailServer_Bip\\.wav", Trace());
             Assert.Equal("no call on 2101", _rooms.Pbx.Command("hangup 2101"));
         }
