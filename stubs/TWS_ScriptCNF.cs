@@ -30,12 +30,10 @@ namespace Telvirex.TWS.MediaService
 
         public void StartScript(string parameters, CMediaRoom room)
         {
-            CSessionDeviceIDCache sessions = CSessionDeviceIDCache.Instance;
             CConferenceSessionIdCache conferences = CConferenceSessionIdCache.Instance;
 
             // The room's conference is kept when it has one; otherwise a new one is made.
-            string domainGuid = sessions.GetDomainGuidWithSessionId(sessions.GetKeyWithSessionRoomId(room.GetId()));
-            string confId = conferences.GetNewConferenceId(domainGuid, room.GetConferenceId());
+            string confId = conferences.GetNewConferenceId(room._domainGuid, room.GetConferenceId());
             room.SetConferenceId(confId);
 
             if (!conferences.IsSIPConferenceCreated(confId))

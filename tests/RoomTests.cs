@@ -353,14 +353,15 @@ namespace MediaService.Tests
         [Fact]
         public void ConferenceScriptPutsTheVisCallerInAConferenceAndLeavesItAtHangUp()
         {
+            // booked by its own script: no session
             CMediaRoom room = _rooms.Booked("2201");
-            Session(room, "TWS-VIS");
             room.SetDeviceScript(EScriptStartEvent.OnCIN, EScriptType.TWS_Script, "TWS_ScriptCNF");
 
             IncomingCallAnswered(room);
             string conf = null;
             Assert.True(WaitUntil(() => !string.IsNullOrEmpty(conf = room.GetConferenceId()) && Trace().Contains(JoinLine(conf, room)), 4000));
             _conferences.Add(conf);
+            Assert.Equal(Domain, Conferences[conf].DomainGuid);
             Assert.True(Conferences.IsConfereeRoomIdIn(conf, room.GetId()));
             Assert.False(room.CanStartScript);
 
