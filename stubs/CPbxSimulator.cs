@@ -4,7 +4,8 @@
  * commands change them at once and every change is reported to the device's room as a
  * CGenericEvent with the CCo, on one worker thread, in order. The far end answers a dialled call
  * after AnswerDelay ms, unless its number is set not to answer (then the network gives up after
- * NoAnswerTimeout ms). The console plays the network: call, hangup, dtmf, noanswer.
+ * NoAnswerTimeout ms). The console plays the network: call, hangup, dtmf, noanswer, and inband
+ * (digits the device's media server hears on the call).
  */
 using System;
 using System.Collections.Concurrent;
@@ -27,6 +28,7 @@ namespace Telvirex.TWS.MediaService
         private readonly object _lock = new object();
         private readonly Dictionary<string, CDevice> _devices = new Dictionary<string, CDevice>();
         private readonly Dictionary<string, IGenericMediaDeviceInterface> _rooms = new Dictionary<string, IGenericMediaDeviceInterface>();
+        private readonly Dictionary<string, CMediaServer> _mediaServers = new Dictionary<string, CMediaServer>();
         private readonly Dictionary<string, CGenericCCo> _calls = new Dictionary<string, CGenericCCo>();
         private readonly HashSet<string> _noAnswer = new HashSet<string>();
         private readonly BlockingCollection<Action> _events = new BlockingCollection<Action>();
@@ -72,7 +74,7 @@ namespace Telvirex.TWS.MediaService
         }
 
         /// <summary>
-        /// The room that the device's events go to.
+        /// The room that the device's events go to (a CMediaRoom, whose media server hears in-band digits).
         /// </summary>
         public void Register(CDevice device, IGenericMediaDeviceInterface room)
         {
@@ -80,6 +82,7 @@ namespace Telvirex.TWS.MediaService
             {
                 _devices[device.Number] = device;
                 _rooms[device.Number] = room;
+                _mediaServers[device.Number] = ((CMediaRoom)room)._mediaControl as CMediaServer;
             }
         }
 
@@ -103,11 +106,11 @@ namespace Telvirex.TWS.MediaService
             string command = words.Length > 0 ? words[0].ToLowerInvariant() : string.Empty;
             lock (_lock)
             {
-                if (command == "call" && words.Length == 3)
+                if (command == "call" && (words.Length == 3 || words.Length == 4))
                 {
-                    return IncomingCall(words[1], words[2]);
+                    return IncomingCall(words[1], words[2], words.Length == 4 ? words[3] : null);
                 }
-                if ((command == "hangup" && words.Length == 2 || command == "dtmf" && words.Length == 3) && !_calls.ContainsKey(words[1]))
+                if ((command == "hangup" && words.Length == 2 || (command == "dtmf" || command == "inband") && words.Length == 3) && !_calls.ContainsKey(words[1]))
                 {
                     return "no call on " + words[1];
                 }
@@ -124,16 +127,21 @@ namespace Telvirex.TWS.MediaService
                     }
                     return words[1] + ": digits " + words[2];
                 }
+                if (command == "inband" && words.Length == 3)
+                {
+                    _mediaServers[words[1]].SendDigits(words[2]);
+                    return words[1] + ": digits in band " + words[2];
+                }
             }
             if (command == "noanswer" && words.Length == 2)
             {
                 SetNoAnswer(words[1]);
                 return words[1] + " will not answer";
             }
-            return command.Length == 0 ? string.Empty : "commands: call <from> <device>, hangup <device>, dtmf <device> <digits>, noanswer <number>";
+            return command.Length == 0 ? string.Empty : "commands: call <from> <device> [<forwarded by>], hangup <device>, dtmf <device> <digits>, inband <device> <digits>, noanswer <number>";
         }
 
-        private string IncomingCall(string from, string device)
+        private string IncomingCall(string from, string device, string forwardedBy)
         {
             if (!_rooms.ContainsKey(device))
             {
@@ -146,6 +154,7 @@ namespace Telvirex.TWS.MediaService
             CGenericCCo cco = NewCall(device, ECCoState.Delivering, ECCoType.CCOTYPE_INBOUND);
             string number = CContext.Controllers.DialingPlan.NormalizeNumberFromCallerToPbx(_devices[device].DomainGuid, from);
             CGenericConnection conn = AddLeg(cco, device, number, EConnectionDirection.Incoming, EMediaType.Audio);
+            conn.genericForwardedUser = forwardedBy == null ? null : new CContact(string.Empty, CContext.Controllers.DialingPlan.NormalizeNumberFromCallerToPbx(_devices[device].DomainGuid, forwardedBy));
             Send(device, cco);
             return "call " + conn.m_connectionId + " from " + from + " to " + device;
         }
@@ -158,7 +167,9 @@ namespace Telvirex.TWS.MediaService
         {
             lock (_lock)
             {
-                if (!_rooms.ContainsKey(device) || string.IsNullOrEmpty(to))
+                // the switch dials the number behind a feature code such as the bypass-forward code
+                string number = (to ?? string.Empty).TrimStart('*', '#');
+                if (!_rooms.ContainsKey(device) || number.Length == 0)
                 {
                     return Result(device, "Dial " + to, (int)EError.RET_CODE_OBJECT_NOT_FOUND);
                 }
@@ -176,8 +187,6 @@ namespace Telvirex.TWS.MediaService
                 {
                     cco = NewCall(device, ECCoState.Originating, ECCoType.None);
                 }
-                // the switch dials the number behind a feature code such as the bypass-forward code
-                string number = to.TrimStart('*', '#');
                 CGenericConnection conn = AddLeg(cco, device, number, EConnectionDirection.Origination, type);
                 Send(device, cco);
                 bool answers = !_noAnswer.Contains(CContext.Controllers.DialingPlan.NormalizeNumberFromPbxToCaller(_devices[device].DomainGuid, number));
@@ -199,7 +208,13 @@ namespace Telvirex.TWS.MediaService
                 }
                 if (answers)
                 {
-                    Move(device, connectionId, EConnectionState.Ringing, EConnectionState.Established);
+                    // a new call's answer is reported first on the Originating call, then Active
+                    if (cco.m_ccoState == ECCoState.Originating)
+                    {
+                        conn.m_currentState = EConnectionState.Established;
+                        Send(device, cco);
+                    }
+                    Move(device, connectionId, null, EConnectionState.Established);
                 }
                 else
                 {

@@ -279,6 +279,10 @@ namespace MediaService.Tests
             CMediaRoom php = Session(rooms.Booked("2401"), "TWS-PHP");
             Assert.Equal(0, php.AcceptCallFrom("0612345678", ""));
             Assert.Equal("Reject", Offer(rooms, php, "1001"));
+            // the second number is the one that forwarded the call
+            Assert.Equal(0, php.AcceptCallFrom("0612345678", "2999"));
+            Assert.Equal("Reject", Offer(rooms, php, "0612345678"));
+            Assert.Equal("Accept", Offer(rooms, php, "0612345678", "2999"));
 
             var more = new CTestRooms();
             // ...and with no filter every call is taken, booked or not (after a 2 s pause when not)
@@ -298,19 +302,16 @@ namespace MediaService.Tests
         public void CallToAnotherMediaDeviceIsClearedAtOnce()
         {
             var rooms = new CTestRooms();
-            CMediaRoom room = rooms.Booked("2001");
+            CMediaRoom room = rooms.Booked("2002");
             List<string> pbx = Spy(room);
-            Assert.Equal(0, room.MakeCallWaitForDelivered("2002", 4000));
-            string leg = room.GetCurrentCco().m_Connections[0].m_connectionId;
-            room.OnDeviceEvent(new CGenericEvent(string.Empty, string.Empty, string.Empty, new[] { Outgoing(room, leg, "2002") }));
-            Assert.True(Sent(pbx, "ClearConnection " + leg + " 2001"));
-            Assert.Equal("no call on 2001", rooms.Pbx.Command("hangup 2001"));
+            // the stand-in reports the answer on the Originating call first, where the room decides
+            room.MakeCallWaitForEstablished("2401", 4000);
+            Assert.True(WaitUntil(() => Sent(pbx, "ClearConnection") && room.IsCurrentCCOFree));
+            Assert.Equal("no call on 2002", rooms.Pbx.Command("hangup 2002"));
 
-            CMediaRoom other = rooms.Booked("2002");
+            CMediaRoom other = rooms.Booked("2401");
             List<string> pbx2 = Spy(other);
-            Assert.Equal(0, other.MakeCallWaitForDelivered("0612345678", 4000));
-            leg = other.GetCurrentCco().m_Connections[0].m_connectionId;
-            other.OnDeviceEvent(new CGenericEvent(string.Empty, string.Empty, string.Empty, new[] { Outgoing(other, leg, "00612345678") }));
+            Assert.Equal(0, other.MakeCallWaitForEstablished("0612345678", 4000));
             Assert.False(Sent(pbx2, "ClearConnection"));
         }
 
@@ -332,6 +333,9 @@ namespace MediaService.Tests
 
             CMediaRoom r2 = rooms.Booked("2002");
             List<string> pbx2 = Spy(r2);
+            // an empty number gets the bypass code too, and the switch refuses what is left of it
+            Assert.Equal((int)RET_CODE_OBJECT_NOT_FOUND, r2.MakeCallWaitForEstablished("", 4000));
+            Assert.True(Sent(pbx2, "MakeCallWithID 2002 **"));
             Thread.Sleep(700); // one MakeCallNoWait at a time in the service (700 ms)
             Assert.Equal(0, r2.MakeCallNoWait("2101"));
             Assert.True(Sent(pbx2, "MakeCallWithID 2002 **2101"));
@@ -434,10 +438,10 @@ namespace MediaService.Tests
         /// <summary>
         /// A call from a number to the room; answers what the room asked the PBX: Accept or Reject.
         /// </summary>
-        private static string Offer(CTestRooms rooms, CMediaRoom room, string from)
+        private static string Offer(CTestRooms rooms, CMediaRoom room, string from, string forwardedBy = "")
         {
             List<string> pbx = Spy(room);
-            rooms.Pbx.Command("call " + from + " " + room._deviceNumber);
+            rooms.Pbx.Command("call " + from + " " + room._deviceNumber + " " + forwardedBy);
             Assert.True(WaitUntil(() => Sent(pbx, "AcceptOfferingCall") || Sent(pbx, "RejectOfferingCall"), 8000));
             return Sent(pbx, "AcceptOfferingCall") ? "Accept" : "Reject";
         }
@@ -449,16 +453,6 @@ namespace MediaService.Tests
         {
             CSessionDeviceIDCache.Instance.Add(Guid.NewGuid().ToString(), room.GetNewId(), room._domainGuid, app, room._deviceNumber);
             return room;
-        }
-
-        /// <summary>
-        /// The room's placed call, reported answered while still Originating.
-        /// </summary>
-        private static CGenericCCo Outgoing(CMediaRoom room, string connectionId, string to)
-        {
-            var conn = new CGenericConnection(room._domainGuid, room._deviceGuid, connectionId) { m_deviceNumber = room._deviceNumber,
-                m_connectionDirection = EConnectionDirection.Origination, m_currentState = EConnectionState.Established, m_Users = new CGenericUser[] { new CContact(string.Empty, to) } };
-            return new CGenericCCo { m_ccoId = room.GetCurrentCco().m_ccoId, m_ccoState = ECCoState.Originating, m_Connections = new[] { conn } };
         }
 
         private static bool OnlyLeg(CMediaRoom room, string connectionId)

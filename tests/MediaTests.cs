@@ -79,7 +79,7 @@ namespace MediaService.Tests
             CMediaRoom room = CallUp("2001", out Spy spy);
 
             Assert.Equal(0, room.WaitForDTMFAsync(3));
-            Later(300, () => ((CMediaServer)spy.Inner).SendDigits("123"));
+            Later(300, () => _t.Pbx.Command("inband 2001 123"));
             CGenericMediaDeviceEvent[] evts = room.WaitForDTMFEvent(3, 3000);
 
             Assert.Equal("123", evts.Single()._dtmfEvent);
