@@ -79,7 +79,7 @@ namespace MediaService.Tests
             CMediaRoom room = CallUp("2001", out Spy spy);
 
             Assert.Equal(0, room.WaitForDTMFAsync(3));
-            Later(300, () => ((CMediaServer)spy.Inner).SendDigits("123"));
+            Later(300, () => _t.Pbx.Command("inband 2001 123"));
             CGenericMediaDeviceEvent[] evts = room.WaitForDTMFEvent(3, 3000);
 
             Assert.Equal("123", evts.Single()._dtmfEvent);
@@ -402,6 +402,23 @@ namespace MediaService.Tests
 
             Assert.True(Until(() => room.VideoCCoState == ECCoState.CCO_STATE_NOT_USED, 2000));
             Assert.False(room.IsCurrentCCOFree);
+        }
+
+        [Fact]
+        public void AfterAVideoCallTurnedAudioANewVideoCallIsPlaced()
+        {
+            CMediaRoom room = _t.Booked("2001");
+            room.StartDeviceMonitorEvent("user-2001");
+            room.OnDeviceEvent(new CGenericEvent("", "", "", new[] { VideoCCo(room, "V1", EConnectionState.Established) }));
+            CGenericCCo audio = VideoCCo(room, "V1", EConnectionState.Established);
+            audio.m_Connections[0].m_mediaType = EMediaType.Audio;
+            room.OnDeviceEvent(new CGenericEvent("", "", "", new[] { audio }));
+
+            // the fake free of the video side ends its video work, and the room lets it go 1 s later
+            Assert.True(SentWithin(EGenericMediaDeviceEventType.CONFERENCE + " " + EGenericConferenceEvent.DisConnected, 1000));
+            Thread.Sleep(1100);
+            Assert.Equal(0, room.MakeCallVideo("1001", EMediaType.Video, ""));
+            Assert.True(Until(() => room.VideoCCoState == ECCoState.Active, 3000));
         }
 
         #endregion

@@ -344,6 +344,8 @@ namespace MediaService.Tests
             Assert.True(WaitUntil(() => room.CanStartScript && room.IsCurrentCCOFree, 8000));
 
             Assert.Single(Directory.GetFiles(dir, "0612345678_*.wav"));
+            // the caller, Bob, is found in the contacts by the room and by the PBX
+            Assert.Contains(";User1Guid=c0e1a2b3-0000-4000-8000-000000000002;User2Guid=;UserGuid=c0e1a2b3-0000-4000-8000-000000000002;", Trace());
             Assert.Matches("PlayMedia\\([^,]+, [^)]*TWS_MailServer_Bip\\.wav", Trace());
             Assert.Equal("no call on 2101", _rooms.Pbx.Command("hangup 2101"));
         }
@@ -351,14 +353,15 @@ namespace MediaService.Tests
         [Fact]
         public void ConferenceScriptPutsTheVisCallerInAConferenceAndLeavesItAtHangUp()
         {
+            // booked by its own script: no session
             CMediaRoom room = _rooms.Booked("2201");
-            Session(room, "TWS-VIS");
             room.SetDeviceScript(EScriptStartEvent.OnCIN, EScriptType.TWS_Script, "TWS_ScriptCNF");
 
             IncomingCallAnswered(room);
             string conf = null;
             Assert.True(WaitUntil(() => !string.IsNullOrEmpty(conf = room.GetConferenceId()) && Trace().Contains(JoinLine(conf, room)), 4000));
             _conferences.Add(conf);
+            Assert.Equal(Domain, Conferences[conf].DomainGuid);
             Assert.True(Conferences.IsConfereeRoomIdIn(conf, room.GetId()));
             Assert.False(room.CanStartScript);
 
