@@ -407,13 +407,17 @@ namespace Telvirex.TWS.MediaService
                         lock (CConfSessionData.MediaControlConferenceIDListUsedOrNot)
                         {
                             // The id is the string kept by the entry, converted to an int and used
-                            // as the index of its used-or-not slot. If the conversion or the slot
+                            // as the index of its used-or-not slot; a private conference's -1 holds
+                            // no slot and leaves the pool as it is. If the conversion or the slot
                             // update throws, the error is only logged and the entry is still
                             // removed below.
                             var conIdMedia = Convert.ToInt32(GetConferenceIdForMediaControl(confId));
-                            CConfSessionData.MediaControlConferenceIDListUsedOrNot[conIdMedia] = false;
-                            ClTrace.WriteLine("confId= " + confId + "with conIdMedia = " + conIdMedia +
-                                              " set to not used");
+                            if (conIdMedia != -1)
+                            {
+                                CConfSessionData.MediaControlConferenceIDListUsedOrNot[conIdMedia] = false;
+                                ClTrace.WriteLine("confId= " + confId + "with conIdMedia = " + conIdMedia +
+                                                  " set to not used");
+                            }
                         }
                     }
                     catch (Exception ex)

@@ -92,9 +92,8 @@ namespace Telvirex.TWS.MediaService
                     else
                     {
                         // For an unknown device, Register creates its dictionary with only "***",
-                        // so the event goes to the replay queue alone. No removal thread is
-                        // started on this path, so that event stays in "***" until another
-                        // enqueue's timer removes it.
+                        // so the event goes to the replay queue alone, and its removal thread
+                        // takes it out of "***" after one second as on the path above.
                         ClTrace.WriteLine("EventQueue->EnQueueEvents() dic don't containskey {0}", device);
                         Register(device, "***");
                         foreach (string k in _dicSessionEvtsList[device].Keys)
@@ -105,6 +104,7 @@ namespace Telvirex.TWS.MediaService
                             CGenericMediaDeviceEvent evt = obj as CGenericMediaDeviceEvent;
                             ClTrace.WriteLine("EventQueue->EnQueueEvents() *** done count = {0} - key={1} - eventType={2}", _dicSessionEvtsList[device].Count, k, evt._eventType);
                         }
+                        new Thread(RemoveOldEvts) { IsBackground = true }.Start(device);
                     }
                 }
             }

@@ -249,10 +249,11 @@ namespace MediaService.Tests
             int mb = int.Parse(Conferences.GetConferenceIdForMediaControl(b));
             Assert.NotEqual(ma, mb);
 
-            // A private conference uses no channel (and is left in the cache).
+            // A private conference uses no channel, and its removal frees none.
             string p = Guid.NewGuid().ToString();
             Conferences.Add(Domain, p, "room-pool-p", true);
             Assert.Equal("-1", Conferences.GetConferenceIdForMediaControl(p));
+            Conferences.RemoveConferenceId(p);
 
             Conferences.RemoveConferenceId(a);
             Assert.False(CConfSessionData.MediaControlConferenceIDListUsedOrNot[ma]);
@@ -331,7 +332,7 @@ namespace MediaService.Tests
         }
 
         [Fact]
-        public void EventQueueSkipsUnregisteredSessionsKeepsEventsOfUnwatchedDevicesAndClears()
+        public void EventQueueSkipsUnregisteredSessionsKeepsEventsOfUnwatchedDevicesForASecondAndClears()
         {
             var queue = new EventQueue<CGenericMediaDeviceEvent>("test", "dev-u");
             queue.Register("dev-u", "s1");
@@ -345,10 +346,13 @@ namespace MediaService.Tests
             queue.Register("dev-u", "s3", false);
             Assert.Equal(0, queue.Count("dev-u", "s3"));
 
-            // No session watches this device: the event waits in the replay queue.
+            // No session watches this device (as after a Clear): the event waits in the replay queue for a second.
             queue.EnQueueEvents("dev-other", new CGenericMediaDeviceEvent(EGenericVoiceEvent.PlaybackCompleted, "c.wav"));
             queue.Register("dev-other", "s4");
             Assert.Equal("c.wav", queue.DeQueueEvents("dev-other", "s4")._fileName);
+            Thread.Sleep(1300);
+            queue.Register("dev-other", "s5");
+            Assert.Equal(0, queue.Count("dev-other", "s5"));
 
             queue.Clear();
             Assert.Equal(0, queue.Count("dev-u", "s1"));
