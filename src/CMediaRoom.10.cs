@@ -236,6 +236,7 @@ namespace Telvirex.TWS.MediaService
                         {
                             int i, k;
 
+                            listAllDTMFEvt = null;
                             k = _queueAnyEvt.Count(_deviceGuid, methodId);
                             if (k > 0)
                             {
@@ -269,13 +270,12 @@ namespace Telvirex.TWS.MediaService
                                     // traitement notamment pour les annonces 
                                     if (dtmfEvents != null && dtmfEvents.Count > 0 && dtmfEvents[0]._dtmfEvent.Length < term && !initDTMF)
                                     {
-                                        // This appends the digits held in _currentDTMFEvt to the
-                                        // first event. It only applies after initDTMF has been
-                                        // cleared on an earlier pass and while fewer than term
-                                        // digits are held.
-                                        dtmfEvents[0]._dtmfEvent += _currentDTMFEvt._dtmfEvent;
-                                        initDTMF = false;
+                                        // This appends the digits of the event being read to the
+                                        // first event, for every event after that first one and
+                                        // while fewer than term digits are held.
+                                        dtmfEvents[0]._dtmfEvent += listAllDTMFEvt[dtmf]._dtmfEvent;
                                     }
+                                    initDTMF = false;
 
                                     if (dtmfEvents != null && dtmfEvents.Count > 0 && dtmfEvents[0]._dtmfEvent.Length == term)
                                     {
@@ -296,7 +296,7 @@ namespace Telvirex.TWS.MediaService
                                         // traitement notamment pour les annonces 
                                         if (dtmfEvents != null && dtmfEvents.Count > 0 && dtmfEvents[0]._dtmfEvent.Length < term && !initDTMF)
                                         {
-                                            dtmfEvents[0]._dtmfEvent += _currentDTMFEvt._dtmfEvent;
+                                            dtmfEvents[0]._dtmfEvent += listAllDTMFEvt[dtmf]._dtmfEvent;
                                             initDTMF = false;
                                         }
                                     }

@@ -108,8 +108,8 @@ namespace Telvirex.TWS.MediaService
                     {
                         // The video CCo has the same id as the audio CCo still held as busy. A
                         // fake audio Free is sent first so that the audio state is released before
-                        // the CCo is adopted as video.
-                        if (this._currentCco != null && this._currentCco.m_ccoState != ECCoState.Free && this._currentCco.m_ccoId == ccoList[0].m_ccoId)
+                        // the CCo is adopted as video; a video Free releases the video side alone.
+                        if (this._currentCco != null && this._currentCco.m_ccoState != ECCoState.Free && this._currentCco.m_ccoId == ccoList[0].m_ccoId && ccoList[0].m_ccoState != ECCoState.Free)
                         {
                             TWS_Logger.ClTrace.WriteLine("before isAudioStateFree = {0} - VideoState = {1} - MediaState = {2}", IsCurrentCCOFree.ToString(), VideoCCoState.ToString(), MediaRoomState.ToString());
 
@@ -154,8 +154,9 @@ namespace Telvirex.TWS.MediaService
                     {
                         {
                             // This mirrors the video path: the CCo id matches a busy video CCo, so
-                            // a fake video Free is sent before the event is handled as audio.
-                            if (this._currentVideoCco != null && this._currentVideoCco.m_ccoState != ECCoState.Free && this._currentVideoCco.m_ccoId == ccoList[0].m_ccoId)
+                            // a fake video Free is sent before the event is handled as audio; an
+                            // audio Free (such as the fake one above) releases the audio side alone.
+                            if (this._currentVideoCco != null && this._currentVideoCco.m_ccoState != ECCoState.Free && this._currentVideoCco.m_ccoId == ccoList[0].m_ccoId && ccoList[0].m_ccoState != ECCoState.Free)
                             {
                                 TWS_Logger.ClTrace.WriteLine("before isAudioStateFree = {0} - VideoState = {1} - MediaState = {2}", IsCurrentCCOFree.ToString(), VideoCCoState.ToString(), MediaRoomState.ToString());
 

@@ -525,7 +525,7 @@ namespace Telvirex.TWS.MediaService
                         _evtConfEvent.Reset();
                     }
                 }
-                _waitingVoiceEvt = false;
+                _waitingConferenceEvt = false;
 
                 if (gEvtsFiltered != null)
                 {

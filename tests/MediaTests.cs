@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using Telvirex.TWS.GenericClass;
@@ -258,8 +259,9 @@ namespace MediaService.Tests
         #region Digits
 
         [Theory]
-        [InlineData(3, "123", "123", true, true)]
-        [InlineData(3, "12", "12", false, true)]
+        [InlineData(3, "1 2 3", "123", true, true)]
+        [InlineData(3, "1 2", "12", false, true)]
+        [InlineData(3, "456", "456", true, true)]
         [InlineData(-1, "#", "#", true, true)]
         [InlineData(-2, "#", "#", true, false)]
         [InlineData(-2, "*", "*", true, true)]
@@ -267,10 +269,12 @@ namespace MediaService.Tests
         {
             CMediaRoom room = CallUp("2001", out Spy spy);
             Assert.Equal(0, room.WaitForDTMFAsync(term));
-            for (int i = 0; i < digits.Length; i++)
+            // each word is one console line: its digits arrive together
+            string[] lines = digits.Split(' ');
+            for (int i = 0; i < lines.Length; i++)
             {
-                string digit = digits[i].ToString();
-                Later(300 + 200 * i, () => _t.Pbx.Command("dtmf 2001 " + digit));
+                string line = lines[i];
+                Later(300 + 200 * i, () => _t.Pbx.Command("dtmf 2001 " + line));
             }
 
             CGenericMediaDeviceEvent evt = room.WaitForDTMFEvent(term, 1500).Single();
@@ -303,6 +307,19 @@ namespace MediaService.Tests
             Failed(EGenericMediaDeviceEventType.NONE, room.WaitForANYEvent(1, 200));
 
             Assert.InRange(sw.ElapsedMilliseconds, 9 * 200, 9 * 200 + 1500);
+        }
+
+        [Fact]
+        public void AConferenceWaitLeavesARunningVoiceWaitToEndOnAHangUp()
+        {
+            CMediaRoom room = CallUp("2001", out Spy spy);
+            Task<CGenericMediaDeviceEvent[]> voice = Task.Run(() => room.WaitForVoiceEvent(1, EGenericVoiceEvent.PlaybackCompleted, 6000));
+            Assert.Null(room.WaitForConferenceEvent(1, EGenericConferenceEvent.GenericConferenceEvent_Added, 500).Single());
+
+            _t.Pbx.Command("hangup 2001");
+
+            Assert.True(voice.Wait(3000));
+            Assert.Equal(EGenericMediaDeviceEventType.RELEASE, voice.Result.Last()._eventType);
         }
 
         [Theory]
@@ -380,7 +397,10 @@ namespace MediaService.Tests
 
             Assert.True(Until(() => room.IsCurrentCCOFree, 2000));
             Assert.True(SentWithin(EGenericMediaDeviceEventType.CONFERENCE + " " + EGenericConferenceEvent.Left, 1000));
-            Thread.Sleep(300);
+            // the fake audio Free frees the audio side alone, once: the video call stays up
+            Assert.False(SentWithin(EGenericMediaDeviceEventType.CONFERENCE + " " + EGenericConferenceEvent.DisConnected, 1000));
+            Assert.Equal(ECCoState.Active, room.VideoCCoState);
+            Assert.Single(Regex.Matches(_t.Console.ToString(), "call " + ccoId + " " + ECCoState.Free + " "));
 
             room.OnDeviceEvent(new CGenericEvent("", "", "", new[] { VideoCCo(room, ccoId, EConnectionState.Disconnected) }));
 
