@@ -992,12 +992,30 @@ namespace Telvirex.TWS.MediaService
             return _currentSessionRoomId;
         }
 
+        /// <summary>
+        /// Calls the device, intrudes into its call and records it with no beep; each step runs
+        /// only when the one before returned E_OK. StopRecord ends the record.
+        /// </summary>
         private void StartRecordForRecIntrusion(string deviceToRecord, string audioFileName)
         {
+            int retValue = MakeCallWaitForEstablished(deviceToRecord, 30000);
+            if (retValue == (int)TWSErrorCode.E_OK)
+                retValue = IntrudeConnectionActiveWaitForEstablished();
+            if (retValue == (int)TWSErrorCode.E_OK)
+                retValue = StartRecord(audioFileName, false);
+            TWS_Logger.ClTrace.WriteLine("CMediaRoom->StartRecordForRecIntrusion({0}, {1}) - retValue = {2}", deviceToRecord, audioFileName, retValue);
         }
 
+        /// <summary>
+        /// Calls the device and records the call with no beep once it is established. StopRecord
+        /// ends the record.
+        /// </summary>
         private void StartRecordForRecDAT(string deviceToRecord, string audioFileName)
         {
+            int retValue = MakeCallWaitForEstablished(deviceToRecord, 30000);
+            if (retValue == (int)TWSErrorCode.E_OK)
+                retValue = StartRecord(audioFileName, false);
+            TWS_Logger.ClTrace.WriteLine("CMediaRoom->StartRecordForRecDAT({0}, {1}) - retValue = {2}", deviceToRecord, audioFileName, retValue);
         }
 
 

@@ -500,6 +500,26 @@ namespace MediaService.Tests
             Assert.Equal("unknown device 2002", _rooms.Pbx.Command("call 0612345678 2002"));
         }
 
+        [Theory]
+        [InlineData(ERecordingMode.enRMIntrusion, 2)]
+        [InlineData(ERecordingMode.enRMDat, 1)]
+        public void StartRecordForRecCallsTheDeviceAndRecordsItsCallUntilStopRecord(ERecordingMode mode, int established)
+        {
+            CMediaRoom room = _rooms.Booked("2301");
+            string file = Path.Combine(Path.GetTempPath(), "rec-" + Guid.NewGuid().ToString("N") + ".wav");
+
+            Assert.Equal(room.GetId(), room.StartRecordForRec("1001", mode, file));
+
+            Assert.Equal(EDeviceWorkType.RECORD, room.CurrentWork);
+            Assert.Equal("1001", room.GetCurrentCco().m_Connections.Single().m_Users[0].m_publicUserNumber);
+            // the far end's answer, and for an intrusion the room's entry into that call
+            Assert.Equal(established, Regex.Matches(Trace(), "PBX 2301: " + EConnectionState.Established + " ").Count);
+            Thread.Sleep(300);
+            Assert.InRange(room.StopRecord(), 300, 3000);
+            Assert.True(File.Exists(file));
+            File.Delete(file);
+        }
+
         [Fact]
         public void Job17_SettingsReadersTakeTheDomainsParametersOrTheirDefaults()
         {
