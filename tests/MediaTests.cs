@@ -490,6 +490,8 @@ namespace MediaService.Tests
             spy = new Spy(room._mediaControl);
             room._mediaControl = spy;
             Assert.Equal(0, room.MakeCallWaitForEstablished("0612345678", 3000));
+            // the answer comes on the Originating call first: the call is up once it is Active
+            Assert.True(Until(() => room.GetCurrentCco().m_ccoState == ECCoState.Active, 2000));
             return room;
         }
 
