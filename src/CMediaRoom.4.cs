@@ -936,8 +936,6 @@ namespace Telvirex.TWS.MediaService
                 }
                 else
                 {
-                    // This early return and the one for a failed answer leave the wait id
-                    // registered and _currentWaitEventId set.
                     return (int)TWS_Constants.EError.EV_OutOfService;
                 }
 
@@ -965,9 +963,6 @@ namespace Telvirex.TWS.MediaService
                     lngReturn = -1000;
                 }
 
-                _queueAnyEvt.Unregister(_deviceGuid, _currentWaitEventId);
-                _currentWaitEventId = string.Empty;
-
                 TWS_Logger.ClTrace.WriteLine("end(dev={0}, timeout={1}) - return = {2}", _deviceNumber, timeout, ((TWS_Constants.EError)lngReturn).ToString());
 
                 return lngReturn;
@@ -975,10 +970,15 @@ namespace Telvirex.TWS.MediaService
             catch (Exception ex)
             {
                 TWS_Logger.ClTrace.WriteLine("Exception (timeout={1}): {0}", ex.Message, timeout);
-                _queueAnyEvt.Unregister(_deviceGuid, _currentWaitEventId);
-                _currentWaitEventId = string.Empty;
 
                 return (int)TWS_Constants.EError.EV_InvalidOperation;
+            }
+            finally
+            {
+                // The wait id is unregistered and cleared on every return, a failed answer
+                // included.
+                _queueAnyEvt.Unregister(_deviceGuid, _currentWaitEventId);
+                _currentWaitEventId = string.Empty;
             }
         }
     }

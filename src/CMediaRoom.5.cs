@@ -75,10 +75,6 @@ namespace Telvirex.TWS.MediaService
                 return iRet;
 
             }
-			// The key is unregistered and cleared only on success or on an exception. Later waits
-			// reuse the same field.
-			_queueAnyEvt.Unregister (_deviceGuid, _currentWaitEventId);
-			_currentWaitEventId = string.Empty;
             
               TWS_Logger.ClTrace.WriteLine("end(dev={0}, timeout={1}) - return = {2}", _deviceNumber, timeout, ((EError)iRet).ToString());
             
@@ -88,9 +84,14 @@ namespace Telvirex.TWS.MediaService
 			catch (Exception exc)
 			{
 				TWS_Logger.ClTrace.WriteLine("Exception (timeout={1}): {0}", exc.Message, timeout);
+				return (int) EError.RET_CODE_MEDIA_TR_MEDIADEVICE_CALL_FAILED;
+			}
+			finally
+			{
+				// The key is unregistered and cleared on every return, so no event queued for this
+				// wait is left for the next one.
 				_queueAnyEvt.Unregister (_deviceGuid, _currentWaitEventId);
 				_currentWaitEventId = string.Empty;
-				return (int) EError.RET_CODE_MEDIA_TR_MEDIADEVICE_CALL_FAILED;
 			}
         }
         /// <summary>
@@ -450,8 +451,6 @@ namespace Telvirex.TWS.MediaService
 
 
                 iRet = WaitConsultationCallEventEstablishedOrDelivered(EConnectionState.CTI_CONNECTION_STATE_ALERTING, szTo, TimeOut, szLastMadeCallId);
-				_queueAnyEvt.Unregister (_deviceGuid, _currentWaitEventId);
-				_currentWaitEventId = string.Empty;
 
                 TWS_Logger.ClTrace.WriteLine("({0}) - return = {1}", szTo, ((EError)iRet).ToString());
 
@@ -461,9 +460,12 @@ namespace Telvirex.TWS.MediaService
             catch (Exception exc)
             {
                 TWS_Logger.ClTrace.WriteLine("Exception ({1}): {0}", exc.Message, szTo);
+                iRet = (int)EError.RET_CODE_MEDIA_TR_MEDIADEVICE_CALL_FAILED;
+            }
+            finally
+            {
 				_queueAnyEvt.Unregister (_deviceGuid, _currentWaitEventId);
 				_currentWaitEventId = string.Empty;
-                iRet = (int)EError.RET_CODE_MEDIA_TR_MEDIADEVICE_CALL_FAILED;
             }
 
             return iRet;
@@ -653,8 +655,6 @@ namespace Telvirex.TWS.MediaService
                 // Same wait as the delivered variant but on the ESTABLISHED state. Success is
                 // still judged on a DELIVERED event with two or more connections.
                 iRet = WaitConsultationCallEventEstablishedOrDelivered(EConnectionState.CTI_CONNECTION_STATE_ESTABLISHED, szTo, TimeOut, szLastMadeCallId);
-				_queueAnyEvt.Unregister (_deviceGuid, _currentWaitEventId);
-				_currentWaitEventId = string.Empty;
 
                 TWS_Logger.ClTrace.WriteLine("({0}) - return = {1}", szTo, ((EError)iRet).ToString());            
 
@@ -663,9 +663,12 @@ namespace Telvirex.TWS.MediaService
             catch (Exception exc)
             {
                 TWS_Logger.ClTrace.WriteLine("Exception ({1}): {0}", exc.Message, szTo);
+                iRet = (int)EError.RET_CODE_MEDIA_TR_MEDIADEVICE_CALL_FAILED;
+            }
+            finally
+            {
 				_queueAnyEvt.Unregister (_deviceGuid, _currentWaitEventId);
 				_currentWaitEventId = string.Empty;
-                iRet = (int)EError.RET_CODE_MEDIA_TR_MEDIADEVICE_CALL_FAILED;
             }
 
             return iRet;
@@ -853,16 +856,17 @@ namespace Telvirex.TWS.MediaService
                 {
                     iRet = (int)EError.RET_CODE_MEDIADEVICE_SCENARIO_CHANGED;
                 }
-				_queueAnyEvt.Unregister (_deviceGuid, _currentWaitEventId);
-				_currentWaitEventId = string.Empty;
                 return iRet;
             }
             catch (Exception exc)
             {
                 TWS_Logger.ClTrace.WriteLine("Exception : {0}", exc.Message);
+                return (int)EError.RET_CODE_MEDIA_TR_MEDIADEVICE_CALL_FAILED;
+            }
+            finally
+            {
 				_queueAnyEvt.Unregister (_deviceGuid, _currentWaitEventId);
 				_currentWaitEventId = string.Empty;
-                return (int)EError.RET_CODE_MEDIA_TR_MEDIADEVICE_CALL_FAILED;
             }
 
         }
@@ -1098,8 +1102,6 @@ namespace Telvirex.TWS.MediaService
                     {
                         iRet = (int)EError.RET_CODE_MEDIADEVICE_SCENARIO_CHANGED;
                     }
-					_queueAnyEvt.Unregister (_deviceGuid, _currentWaitEventId);
-					_currentWaitEventId = string.Empty;
                 }
                 return iRet;
 
@@ -1107,9 +1109,12 @@ namespace Telvirex.TWS.MediaService
             catch (Exception exc)
             {
                 TWS_Logger.ClTrace.WriteLine("Exception ({1}, timeout={2}): {0}", exc.Message, GetNumberWithByPassCode(szTo), TimeOut);
+                return (int)EError.RET_CODE_MEDIA_TR_MEDIADEVICE_CALL_FAILED;
+            }
+            finally
+            {
 				_queueAnyEvt.Unregister (_deviceGuid, _currentWaitEventId);
 				_currentWaitEventId = string.Empty;
-                return (int)EError.RET_CODE_MEDIA_TR_MEDIADEVICE_CALL_FAILED;
             }
 
         }

@@ -111,22 +111,22 @@ namespace Telvirex.TWS.MediaService
                             retValue = (int)TWSErrorCode.A_C_DESTFAILURE;
                     }
 
-                    // Releasing the key and clearing _currentWaitEventId ends this wait; the next
-                    // blocking call on this room rebuilds the same key from the same room id.
-                    _queueAnyEvt.Unregister(_deviceGuid, _currentWaitEventId);
-                    _currentWaitEventId = string.Empty;
                 }
                 return retValue;
             }
             catch (Exception e)
             {
-                // Exceptions here return -1 rather than E_FAIL, and the key is unregistered so the
-                // queue no longer holds it for this device.
+                // Exceptions here return -1 rather than E_FAIL.
                 TWS_Logger.ClTrace.WriteLine("({1}, timeout={2}): {0}", e.Message, GetNumberWithByPassCode(szTo), TimeOut);
-
+                return -1;
+            }
+            finally
+            {
+                // Releasing the key and clearing _currentWaitEventId ends this wait on every
+                // return; the next blocking call on this room rebuilds the same key from the same
+                // room id.
                 _queueAnyEvt.Unregister(_deviceGuid, _currentWaitEventId);
                 _currentWaitEventId = string.Empty;
-                return -1;
             }
         }
 
@@ -184,20 +184,20 @@ namespace Telvirex.TWS.MediaService
                         retValue = (int)TWSErrorCode.A_C_DESTFAILURE;
                     }
 
-                    // The key is released once the Notified wait has been evaluated.
-                    _queueAnyEvt.Unregister(_deviceGuid, _currentWaitEventId);
-                    _currentWaitEventId = string.Empty;
                 }
                 return retValue;
             }
             catch (Exception e)
             {
-                // As in the established variant, an exception yields -1 and removes the key.
+                // As in the established variant, an exception yields -1.
                 TWS_Logger.ClTrace.WriteLine("Exception CMediaRoom->MakeCallWaitForNotified({1}, timeout={2}): {0}", e.Message, GetNumberWithByPassCode(szTo), TimeOut);
-
+                return -1;
+            }
+            finally
+            {
+                // The key is released on every return, as in the established variant.
                 _queueAnyEvt.Unregister(_deviceGuid, _currentWaitEventId);
                 _currentWaitEventId = string.Empty;
-                return -1;
             }
         }
 
@@ -337,10 +337,6 @@ namespace Telvirex.TWS.MediaService
                     retValue = (int)TWSErrorCode.A_C_DESTFAILURE;
                 }
 
-                // The key is released only on this successful-wait path.
-                _queueAnyEvt.Unregister(_deviceGuid, _currentWaitEventId);
-                _currentWaitEventId = string.Empty;
-
                 return retValue;
             }
             catch (Exception e)
@@ -348,6 +344,12 @@ namespace Telvirex.TWS.MediaService
                 // Any exception during the reconnect or the wait returns E_FAIL.
                 TWS_Logger.ClTrace.WriteLine("Exception CMediaRoom->ReconnectCallActive(): {0}",e.Message );
                 return (int)TWSErrorCode.E_FAIL;
+            }
+            finally
+            {
+                // The key is released on every return, as in the dial methods.
+                _queueAnyEvt.Unregister(_deviceGuid, _currentWaitEventId);
+                _currentWaitEventId = string.Empty;
             }
         }
 

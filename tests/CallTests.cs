@@ -382,14 +382,35 @@ namespace MediaService.Tests
             Assert.Equal((int)RET_CODE_OPERATION_FORBIDDEN, idle.ConferenceCallActive());
             Assert.Equal((int)TWSErrorCode.E_FAIL, idle.RetrieveCallHeld());
             Assert.Equal((int)TWSErrorCode.E_FAIL, idle.ReconnectCallActive());
+            // a wait that fails leaves no wait key behind for the next one
+            Assert.Equal((int)RET_CODE_MEDIA_TR_MEDIADEVICE_CALL_NOTFOUND, idle.AutoAnswerCallQueued(300));
+            Assert.Equal("", idle._currentWaitEventId);
+            Assert.Equal((int)CONNECTION_NOT_EXIST, idle.AnswerCallQueuedAndWaitForEstablished(300));
+            Assert.Equal("", idle._currentWaitEventId);
+            Assert.Equal((int)RET_CODE_ALCATEL_TR_DEVICE_CALL_NOT_IDLE, idle.ConsultationCallActiveAndWaitForDelivered("1001", 300));
+            Assert.Equal("", idle._currentWaitEventId);
+            Assert.Equal((int)RET_CODE_ALCATEL_TR_DEVICE_CALL_NOT_IDLE, idle.ConsultationCallActiveAndWaitForEstablished("1001", 300));
+            Assert.Equal("", idle._currentWaitEventId);
+            Assert.Equal((int)CONNECTION_NOT_EXIST, idle.IntrudeConnectionActiveWaitForEstablished());
+            Assert.Equal("", idle._currentWaitEventId);
+            Assert.Equal((int)TWSErrorCode.E_FAIL, idle.ReconnectCallActiveAndWaitForEstablished(300));
+            Assert.Equal("", idle._currentWaitEventId);
+            Assert.Equal((int)RET_CODE_OBJECT_NOT_FOUND, idle.MakeCallWaitForDelivered("", 300));
+            Assert.Equal("", idle._currentWaitEventId);
+            Assert.Equal((int)RET_CODE_OBJECT_NOT_FOUND, idle.MakeCallWaitForNotified("", 300));
+            Assert.Equal("", idle._currentWaitEventId);
             // a call in progress: the dial methods do not dial again
             CMediaRoom busy = rooms.Booked("2002");
             List<string> pbx = Spy(busy);
             Assert.Equal(0, busy.MakeCallWaitForEstablished("1001", 4000));
             Assert.Equal(-5, busy.MakeCallWaitForEstablished("1001", 300));
+            Assert.Equal("", busy._currentWaitEventId);
             Assert.Equal((int)RET_CODE_UNEXPECTED, busy.MakeCallWaitForDelivered("1001", 300));
+            Assert.Equal(-5, busy.MakeCallWaitForNotified("1001", 300));
+            Assert.Equal("", busy._currentWaitEventId);
             Assert.Equal(1, pbx.Count(c => c.StartsWith("MakeCall")));
             Assert.Equal((int)TWSErrorCode.E_RECONNECTERROR, busy.ReconnectCallActiveAndWaitForEstablished(300));
+            Assert.Equal("", busy._currentWaitEventId);
             // no session id
             CMediaRoom noSession = rooms.Room("2101");
             Assert.Equal(-4, noSession.MakeCallWaitForEstablished("1001", 300));
@@ -402,6 +423,7 @@ namespace MediaService.Tests
             Assert.Equal((int)RET_CODE_GENERIC_MONITOR_IS_NULL, none.AcceptCallFrom("1001", ""));
             Assert.Equal((int)RET_CODE_GENERIC_MONITOR_IS_NULL, none.MakeCallWaitForDelivered("1001", 300));
             Assert.Equal(-4, none.MakeCallWaitForEstablished("1001", 300));
+            Assert.Equal("", none._currentWaitEventId);
             Assert.Equal((int)RET_CODE_GENERIC_MONITOR_IS_NULL, none.MakeCallVideo("1001", EMediaType.Video, ""));
             Assert.Equal((int)RET_CODE_GENERIC_MONITOR_IS_NULL, none.IntrudeConnectionActiveWaitForEstablished());
             Assert.Equal((int)RET_CODE_GENERIC_MONITOR_IS_NULL, none.ListenConnectionActiveWaitForEstablished());
