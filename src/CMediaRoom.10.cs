@@ -56,10 +56,10 @@ namespace Telvirex.TWS.MediaService
                     TWS_Logger.ClTrace.WriteLine("{0} - CMediaRoom->WaitForConferenceEventInternal(vaction = {1}, delta = {2}) - evtConfEvent.WaitOne - methodId = {3}", _deviceNumber, confEvt.ToString(), delta, methodId);
                     // delta is the time left before the fixed deadline, not the full timeout. For
                     // example, with timeout 5000 ms and a first wake after 1200 ms, the next wait
-                    // is about 3800 ms. If the deadline has already passed, delta is negative,
-                    // WaitOne throws for any negative span other than -1 ms, and the catch returns
-                    // null.
-                    if (!_evtConfEvent.WaitOne(delta, true))
+                    // is about 3800 ms. Once the deadline has passed, delta is negative and the
+                    // loop ends as on a timeout. Events already queued for this subscriber are read
+                    // without waiting, so a reset by another waiter cannot hold them back.
+                    if (delta < TimeSpan.Zero || (_queueAnyEvt.Count(_deviceGuid, methodId) == 0 && !_evtConfEvent.WaitOne(delta, true)))
                     {
                         TWS_Logger.ClTrace.WriteLine("{0} - CMediaRoom->WaitForConferenceEventInternal(vaction = {1}, timeout = {2}) - evtConfEvent.WaitOne - TIMEOUT - methodId = {3}", _deviceNumber, confEvt.ToString(), timeout, methodId);
                         break;
@@ -81,6 +81,7 @@ namespace Telvirex.TWS.MediaService
                                 // under the same lock, so no other reader can consume events
                                 // between the two.
                                 Monitor.Enter(queueLock = _queueAnyEvt, ref gotLock);
+                                listAllConfEvt = null;
                                 k = _queueAnyEvt.Count(_deviceGuid, methodId);
                                 if (k > 0)
                                 {
@@ -223,7 +224,7 @@ namespace Telvirex.TWS.MediaService
                     TWS_Logger.ClTrace.WriteLine("{0} - CMediaRoom->WaitForDTMFEvent(term = {1}, delta = {2}) - evtDTMFEvent.WaitOne - methodId = {3}", _deviceNumber, term.ToString(), delta, methodId);
                     // Same remaining-time rule as the conference wait. On timeout, StopDTMFAsync
                     // is called before leaving, so digit collection stops along with the wait.
-                    if (!_evtDTMFEvent.WaitOne(delta, true))
+                    if (delta < TimeSpan.Zero || (_queueAnyEvt.Count(_deviceGuid, methodId) == 0 && !_evtDTMFEvent.WaitOne(delta, true)))
                     {
                         StopDTMFAsync();
                         TWS_Logger.ClTrace.WriteLine("{0} - CMediaRoom->WaitForDTMFEvent(term = {1}, timeout = {2}) - evtDTMFEvent.WaitOne - TIMEOUT and StopDTMFAsync - methodId = {3}", _deviceNumber, term.ToString(), timeout, methodId);

@@ -351,6 +351,7 @@ namespace Telvirex.TWS.MediaService
         public static Boolean WaitOneForConferenceCreated(String conferenceId, Int32 timeout, Boolean exitContext)
         {
             Boolean lockToken = false;
+            AutoResetEvent evtCreated = null;
             try
             {
                 Monitor.Enter(conferenceAutoResetEvtList, ref lockToken);
@@ -362,6 +363,7 @@ namespace Telvirex.TWS.MediaService
                 {
                     conferenceAutoResetEvtList.Add(conferenceId, new AutoResetEvent(false));
                 }
+                evtCreated = conferenceAutoResetEvtList[conferenceId];
             }
             finally
             {
@@ -370,13 +372,13 @@ namespace Telvirex.TWS.MediaService
                     Monitor.Exit(conferenceAutoResetEvtList);
                 }
             }
-            if (conferenceAutoResetEvtList.ContainsKey(conferenceId))
+            if (evtCreated != null)
             {
                 ClTrace.WriteLine("(confId = {0} - waitOne({1}, {2})", conferenceId, timeout, exitContext);
-                // The wait happens after the monitor is released, so
-                // SetAutoResetEvtWaitForConferenceCreated can take the lock and signal while this
-                // thread is blocked.
-                return conferenceAutoResetEvtList[conferenceId].WaitOne(timeout, exitContext);
+                // The event is taken under the lock and waited on after the monitor is released,
+                // so SetAutoResetEvtWaitForConferenceCreated can take the lock and signal while
+                // this thread is blocked.
+                return evtCreated.WaitOne(timeout, exitContext);
             }
             return false;            
         }
@@ -510,7 +512,7 @@ namespace Telvirex.TWS.MediaService
                     timeoutTimeSpan = endForTimeOut - current;
                     ClTrace.WriteLine("{0} - CMediaRoom->waitForCallEvent(state = {1}, delta = {2}) - evtInternalCallEvent.WaitOne - methodId = {3}", 
                             _deviceNumber, connectionState.ToString(), timeoutTimeSpan, methodId);
-                    if (_evtInternalCallEvent.WaitOne(timeoutTimeSpan, true) == false)
+                    if (timeoutTimeSpan < TimeSpan.Zero || (_queueAnyEvt.Count(_deviceGuid, methodId) == 0 && _evtInternalCallEvent.WaitOne(timeoutTimeSpan, true) == false))
                     {
                         ClTrace.WriteLine("{0} - CMediaRoom->waitForCallEvent(state = {1}, timeout = {2}) - evtInternalCallEvent.WaitOne - TIMEOUT - methodId = {3}", 
                                 _deviceNumber, connectionState.ToString(), timeout, methodId);
@@ -530,6 +532,7 @@ namespace Telvirex.TWS.MediaService
                         // same lock, so events queued concurrently are left for the next pass.
                         lock (_queueAnyEvt)
                         {
+                            gEvts = null;
                             var queueCounter = _queueAnyEvt.Count(_deviceGuid, methodId);
                             if (queueCounter > 0)
                             {
@@ -650,8 +653,9 @@ namespace Telvirex.TWS.MediaService
                             break;
                         }
                     }
-                    // The event is reset only once the queue is empty. If events remain, the next
-                    // WaitOne returns immediately and they are processed.
+                    // The event is reset only once the queue is empty. If events remain, or arrive
+                    // while another waiter resets the event, the next pass reads them without
+                    // waiting.
                     if (_queueAnyEvt.Count(_deviceGuid, methodId) == 0)
                     {
                         _evtInternalCallEvent.Reset();

@@ -60,16 +60,16 @@ namespace Telvirex.TWS.MediaService
                 while (true)
                 {
                     fStart = DateTime.Now;
-                    // The remaining time shrinks on every pass. If the deadline has already
-                    // passed, this span is negative; WaitOne accepts only -1 ms (infinite) as a
-                    // negative value and throws for any other, and the catch below then makes the
-                    // method return null.
+                    // The remaining time shrinks on every pass. Once the deadline has passed, this
+                    // span is negative and the loop ends as on a timeout.
                     fTimeout = fEnd - fStart;
 
                     ClTrace.WriteLine("{0} - (state = {1}, delta = {2}) - evtInternalCallEvent.WaitOne - methodId = {3}", this._deviceNumber, connectionState.ToString(), fTimeout, methodId);
                     // The second argument, exitContext, is true. A false return means the
-                    // remaining time ran out, and the loop ends with nothing new collected.
-                    if (!this._evtInternalCallEvent.WaitOne(fTimeout, true))
+                    // remaining time ran out, and the loop ends with nothing new collected. Events
+                    // already queued for this method are read without waiting, so a reset by
+                    // another waiter of this device cannot hold them back.
+                    if (fTimeout < TimeSpan.Zero || (this._queueAnyEvt.Count(this._deviceGuid, methodId) == 0 && !this._evtInternalCallEvent.WaitOne(fTimeout, true)))
                     {
                         ClTrace.WriteLine("{0} - (state = {1}, timeout = {2}) - evtInternalCallEvent.WaitOne - TIMEOUT - methodId = {3}", this._deviceNumber, connectionState.ToString(), timeout, methodId);
                         break;
@@ -86,6 +86,7 @@ namespace Telvirex.TWS.MediaService
                         // queued for the next pass.
                         lock (_queueAnyEvt)
                         {
+                            gEvts = null;
                             int count = this._queueAnyEvt.Count(this._deviceGuid, methodId);
                             if (count > 0)
                             {
@@ -106,8 +107,8 @@ namespace Telvirex.TWS.MediaService
                                 }
                             }
                         }
-                        // gEvts keeps the last batch taken. If a wake-up finds the queue empty,
-                        // this loop checks that same batch again.
+                        // gEvts holds this pass's batch only; a wake-up that finds the queue
+                        // empty checks no event.
                         for (int i = 0; gEvts != null && i < gEvts.Length; i++)
                         {
                             // Only data events that carry a call object with a connection list are
@@ -347,7 +348,7 @@ namespace Telvirex.TWS.MediaService
                     fTimeout = fEnd - fStart;
 
                     ClTrace.WriteLine("{0} - (state = {1}, delta = {2}) - evtInternalCallEvent.WaitOne - methodId = {3}", this._deviceNumber, connectionState.ToString(), fTimeout, methodId);
-                    if (!this._evtInternalCallEvent.WaitOne(fTimeout, true))
+                    if (fTimeout < TimeSpan.Zero || (this._queueAnyEvt.Count(this._deviceGuid, methodId) == 0 && !this._evtInternalCallEvent.WaitOne(fTimeout, true)))
                     {
                         ClTrace.WriteLine("{0} - (state = {1}, timeout = {2}) - evtInternalCallEvent.WaitOne - TIMEOUT - methodId = {3}", this._deviceNumber, connectionState.ToString(), timeout, methodId);
                         break;
@@ -358,6 +359,7 @@ namespace Telvirex.TWS.MediaService
                     {
                         lock (this._queueAnyEvt)
                         {
+                            gEvts = null;
                             int count = this._queueAnyEvt.Count(this._deviceGuid, methodId);
                             if (count > 0)
                             {

@@ -55,7 +55,7 @@ namespace Telvirex.TWS.MediaService
                     ClTrace.WriteLine("{0} - CMediaRoom->WaitForVoiceEvent(vaction = {1}, delta = {2}) - evtVoiceEvent.WaitOne - methodId = {3}", _deviceNumber, voiceaction.ToString(), t, methodId);
                     // The second argument (exitContext = true) leaves the synchronization context
                     // before waiting and reacquires it afterwards.
-                    if (_evtVoiceEvent.WaitOne(t, true) == false)
+                    if (t < TimeSpan.Zero || (_queueAnyEvt.Count(_deviceGuid, methodId) == 0 && _evtVoiceEvent.WaitOne(t, true) == false))
                     {
                         ClTrace.WriteLine("{0} - CMediaRoom->WaitForVoiceEvent(vaction = {1}, timeout = {2}) - evtVoiceEvent.WaitOne - TIMEOUT - methodId = {3}", _deviceNumber, voiceaction.ToString(), timeout, methodId);
                         break;
@@ -72,6 +72,7 @@ namespace Telvirex.TWS.MediaService
                         // exactly the events taken out.
                         lock (_queueAnyEvt)
                         {
+                            gEvts = null;
                             nCount = _queueAnyEvt.Count(_deviceGuid, methodId);
                             if (nCount > 0)
                             {
@@ -232,7 +233,7 @@ namespace Telvirex.TWS.MediaService
                     ClTrace.WriteLine("{0} - CMediaRoom->WaitForVoiceEventInternal(vaction = {1}, delta = {2}) - evtVoiceEvent.WaitOne - methodId = {3}", _deviceNumber, voiceaction.ToString(), t, methodId);
                     // The second argument (exitContext = true) leaves the synchronization context
                     // before waiting and reacquires it afterwards.
-                    if (_evtVoiceEvent.WaitOne(t, true) == false)
+                    if (t < TimeSpan.Zero || (_queueAnyEvt.Count(_deviceGuid, methodId) == 0 && _evtVoiceEvent.WaitOne(t, true) == false))
                     {
                         ClTrace.WriteLine("{0} - CMediaRoom->WaitForVoiceEventInternal(vaction = {1}, timeout = {2}) - evtVoiceEvent.WaitOne - TIMEOUT - methodId = {3}", _deviceNumber, voiceaction.ToString(), timeout, methodId);
                         break;
@@ -248,6 +249,7 @@ namespace Telvirex.TWS.MediaService
                         // exactly the events taken out.
                         lock (_queueAnyEvt)
                         {
+                            gEvts = null;
                             nCount = _queueAnyEvt.Count(_deviceGuid, methodId);
                             if (nCount > 0)
                             {
@@ -420,7 +422,7 @@ namespace Telvirex.TWS.MediaService
                     ClTrace.WriteLine("{0} - CMediaRoom->WaitForConferenceEvent(vaction = {1}, delta = {2}) - evtConfEvent.WaitOne - methodId = {3}", _deviceNumber, confEvt.ToString(), t, methodId);
                     // The second argument (exitContext = true) leaves the synchronization context
                     // before waiting and reacquires it afterwards.
-                    if (_evtConfEvent.WaitOne(t, true) == false)
+                    if (t < TimeSpan.Zero || (_queueAnyEvt.Count(_deviceGuid, methodId) == 0 && _evtConfEvent.WaitOne(t, true) == false))
                     {
                         ClTrace.WriteLine("{0} - CMediaRoom->WaitForConferenceEvent(vaction = {1}, timeout = {2}) - evtConfEvent.WaitOne - TIMEOUT - methodId = {3}", _deviceNumber, confEvt.ToString(), timeout, methodId);
                         break;
@@ -436,6 +438,7 @@ namespace Telvirex.TWS.MediaService
                         // exactly the events taken out.
                         lock (_queueAnyEvt)
                         {
+                            gEvts = null;
                             nCount = _queueAnyEvt.Count(_deviceGuid, methodId);
                             if (nCount > 0)
                             {
