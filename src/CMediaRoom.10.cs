@@ -313,6 +313,9 @@ namespace Telvirex.TWS.MediaService
                                     else
                                     {
                                         // continue d ecouter pour <> term sauf cas #, * traite ci-après
+                                        // Any other key is not kept, so the wait goes on until the
+                                        // terminator key.
+                                        dtmfEvents = null;
                                         continue;
                                     }
                                 }
@@ -355,10 +358,11 @@ namespace Telvirex.TWS.MediaService
                                 initDTMF = false;
                             }
 
-                            // With term 0 or negative, Length >= term is true for any string, so
-                            // any collected event ends the loop here. With a positive term, the
-                            // loop ends once the digit count reaches term. A CLEAR_EVENT as the
-                            // last entry always ends it.
+                            // With term 0, Length >= term is true for any string, so any collected
+                            // event ends the loop here; with a negative term only the terminator
+                            // key is kept, and it ends the loop. With a positive term, the loop
+                            // ends once the digit count reaches term. A CLEAR_EVENT as the last
+                            // entry always ends it.
                             if (dtmfEvents != null && dtmfEvents.Count > 0 && (dtmfEvents[dtmfEvents.Count - 1]._eventType == EGenericMediaDeviceEventType.CLEAR_EVENT || dtmfEvents[0]._dtmfEvent.Length >= term))
                             {
                                 break;

@@ -263,7 +263,8 @@ namespace MediaService.Tests
         [InlineData(3, "1 2", "12", false, true)]
         [InlineData(3, "456", "456", true, true)]
         [InlineData(-1, "#", "#", true, true)]
-        [InlineData(-2, "#", "#", true, false)]
+        [InlineData(-1, "5 #", "#", true, true)]
+        [InlineData(-2, "#", "", false, true)]
         [InlineData(-2, "*", "*", true, true)]
         public void WaitForDTMFEventEndsOnNDigitsOrOnHashOrStarFromOutOfBandDigits(int term, string digits, string expected, bool success, bool stopsCollection)
         {
