@@ -426,7 +426,7 @@ namespace Telvirex.TWS.MediaService
                 TWS_Logger.ClTrace.WriteLine("({0}) - send CMediaServerCallEvt", _deviceNumber);
                 // The route must match the one used to build cmediaEvt above. Monitoring events go
                 // to _genericEvtProvider, and conference events go to _genericConfEvtProvider.
-                if (!string.IsNullOrEmpty(MonitorEventUserGuid) && cmediaEvt != null)
+                if (!string.IsNullOrEmpty(MonitorEventUserGuid) && _app != "TWS-VIS" && cmediaEvt != null)
                 {
                     _genericEvtProvider.sendGenericEvent(cmediaEvt, false);
                 }

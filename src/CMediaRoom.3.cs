@@ -380,7 +380,7 @@ namespace Telvirex.TWS.MediaService
                         evt = new CGenericEvent(EEventType.MEDIADEVICE, string.Empty, confId.ToString(), key, genEvent);
                     }
                     
-                    if (!string.IsNullOrEmpty(MonitorEventUserGuid) && evt != null)
+                    if (!string.IsNullOrEmpty(MonitorEventUserGuid) && _app != "TWS-VIS" && evt != null)
                     {
                         _genericEvtProvider.sendGenericEvent(evt, false);
 

@@ -414,11 +414,16 @@ namespace MediaService.Tests
             Assert.True(WaitUntil(() => room.IsCurrentCCOFree, 5000));
             Assert.Equal(before, Regex.Matches(Console(), "user-16").Count);
 
+            // a VIS room's events go to its conference, a monitoring user or not
             CMediaRoom vis = _rooms.Booked("2201");
             string conf = NewConference(false);
             vis.SetConferenceId(conf);
+            vis.StartDeviceMonitorEvent("user-vis");
             _rooms.Pbx.Command("call 0612345678 2201");
             Assert.True(WaitUntil(() => Console().Contains("[conference events] " + EEventType.MEDIADEVICE + " to conference " + conf), 2000));
+            vis.OnMediaDeviceEvent(new CGenericMediaDeviceEvent(EGenericVoiceEvent.PlaybackStarted, ""));
+            Assert.Matches(@"\[conference events\] \w+ to conference " + conf + @" \(session [^)]*\): " + EGenericMediaDeviceEventType.VOICE + " " + EGenericVoiceEvent.PlaybackStarted, Console());
+            Assert.DoesNotContain("[events] " + EEventType.MEDIADEVICE + " to conference", Console());
         }
 
         [Fact]
