@@ -137,10 +137,10 @@ namespace Telvirex.TWS.MediaService
         private CGenericCCo DeQueueCallEvents(int key)
         {
             CGenericCCo cco = null;
-            if (dicQueueCCoEvtsList.ContainsKey(key))
+            if (dicQueueCCoEvtsList.ContainsKey(key) && dicQueueCCoEvtsList[key].Count > 0)
             {
                 // Once a queue runs empty, its key is removed. After that, the same key finds
-                // nothing and the method returns null.
+                // nothing and the method returns null, as it does for a queue still empty.
                 cco = dicQueueCCoEvtsList[key].Dequeue();
                 if (dicQueueCCoEvtsList[key].Count == 0)
                 {

@@ -96,9 +96,9 @@ namespace Telvirex.TWS.MediaService
                 string sessionkey = CSessionDeviceIDCache.Instance.GetKeyWithSessionRoomId(_currentSessionRoomId);
 
                 // The event takes the video path only when the first connection of the first CCo
-                // is a Video connection. Everything else, including a CCo with no connections,
-                // takes the audio path.
-                if (ccoList[0] != null && ccoList[0].m_Connections != null && ccoList[0].m_Connections.Length > 0 && ccoList[0].m_Connections[0] != null && ccoList[0].m_Connections[0].m_mediaType == EMediaType.Video)
+                // is a Video connection. Everything else, including a CCo with no connections or
+                // an empty CCo list, takes the audio path.
+                if (ccoList.Length > 0 && ccoList[0] != null && ccoList[0].m_Connections != null && ccoList[0].m_Connections.Length > 0 && ccoList[0].m_Connections[0] != null && ccoList[0].m_Connections[0].m_mediaType == EMediaType.Video)
                 {
                     if (CGenericCCo.GetActiveConnectionState(ccoList[0]) == EConnectionState.Released)
                     {
@@ -453,10 +453,9 @@ namespace Telvirex.TWS.MediaService
             if (activeConnection != null && activeConnection.m_connectionDirection == EConnectionDirection.Incoming && activeConnection.m_currentState == EConnectionState.Ringing)
             {
                 // processISA set to true means the call is rejected, and false means it is
-                // accepted. Each &= can only turn an earlier reject into an accept.
-                // mediaDevicesList must already hold an entry for this domain, or this lookup
-                // throws.
-                processISA &= (CMediaRoom.mediaDevicesList[this._domainGuid].Contains(origContact) ||
+                // accepted. Each &= can only turn an earlier reject into an accept. A domain
+                // with no entry in mediaDevicesList has no media device to call from.
+                processISA &= (CMediaRoom.mediaDevicesList.ContainsKey(this._domainGuid) && CMediaRoom.mediaDevicesList[this._domainGuid].Contains(origContact) ||
                     !(cco != null && cco.m_Connections != null && cco.m_Connections.Length > 0 && cco.m_Connections[0].m_connectionDirection == EConnectionDirection.Origination));
 
                 if (this._app == CApplicationInfo.TWS_MAL.ShortName || this._app == CApplicationInfo.TWS_RUL.ShortName || this._app == CApplicationInfo.TWS_MSR.ShortName)

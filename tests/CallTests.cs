@@ -296,6 +296,11 @@ namespace MediaService.Tests
 
             // only a booked room with a monitoring user forwards the call to the application
             Assert.DoesNotContain("user-2002", rooms.Console.ToString());
+
+            // a domain with no media device takes its calls by the same rules
+            var bare = new CTestRooms();
+            CMediaRoom.MediaDevicesList = new Dictionary<string, List<string>>();
+            Assert.Equal("Accept", Offer(bare, bare.Booked("2001"), "0612345678"));
         }
 
         [Fact]

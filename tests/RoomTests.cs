@@ -457,6 +457,14 @@ namespace MediaService.Tests
         }
 
         [Fact]
+        public void AnEmptyCallEventFreesTheRoomsCall()
+        {
+            CMediaRoom room = InCall("2002");
+            room.OnDeviceEvent(new CGenericEvent("", "", "", new CGenericCCo[0]));
+            Assert.True(WaitUntil(() => room.IsCurrentCCOFree, 5000));
+        }
+
+        [Fact]
         public void ServerDisconnectedClearsTheCallAndFreesTheRoom()
         {
             CMediaRoom idle = _rooms.Room("2001");
