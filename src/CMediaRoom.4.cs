@@ -219,6 +219,7 @@ namespace Telvirex.TWS.MediaService
         {
 
             string recordedFile = string.Empty;
+            int conversionResult = 0;
             CFileConverter fileConverter;
             // The per-recording file type is used once and then reset to NoSet, so the next
             // recording falls back to MEDIAFILETYPESTORAGE unless a type is set again.
@@ -251,9 +252,9 @@ namespace Telvirex.TWS.MediaService
                             // The target name only replaces a literal ".wav"; a source name
                             // without it makes the target equal the source.
                             recordedFile = _currentFileRecorded.Replace(".wav", ".mp3");
-                            // A non-zero result from the converter is only logged; processing
-                            // continues and the WAV is still deleted below.
-                            if (fileConverter.convertFile(_currentFileRecorded, recordedFile) != 0)
+                            // A non-zero result from the converter is logged; processing
+                            // continues and the WAV is kept below.
+                            if ((conversionResult = fileConverter.convertFile(_currentFileRecorded, recordedFile)) != 0)
                             {
                                 TWS_Logger.ClTrace.WriteLine("Convert WAV to MP3 - fileConversionException");
                             }
@@ -262,7 +263,7 @@ namespace Telvirex.TWS.MediaService
                         {
                             TWS_Logger.ClTrace.WriteLine("Convert WAV to SPX");
                             recordedFile = _currentFileRecorded.Replace(".wav", ".spx");
-                            if (fileConverter.convertFile(_currentFileRecorded, recordedFile) != 0)
+                            if ((conversionResult = fileConverter.convertFile(_currentFileRecorded, recordedFile)) != 0)
                             {
                                 TWS_Logger.ClTrace.WriteLine("Convert WAV to SPX - fileConversionException");
                             }
@@ -275,9 +276,10 @@ namespace Telvirex.TWS.MediaService
 
                     try
                     {
-                        // The source WAV is removed only for converted types (MP3, SPX); a WAV or
-                        // unset type keeps the recorded file.
-                        if (fileType != EMediaFileType.WAV && fileType != EMediaFileType.NoSet)
+                        // The source WAV is removed only once converted to another type (MP3,
+                        // SPX); a WAV or unset type, or a failed conversion, keeps the recorded
+                        // file.
+                        if (fileType != EMediaFileType.WAV && fileType != EMediaFileType.NoSet && conversionResult == 0)
                         {
                             File.Delete(_currentFileRecorded);
                         }

@@ -232,6 +232,21 @@ namespace MediaService.Tests
         }
 
         [Fact]
+        public void StopRecordKeepsTheWavWhenItsConversionFails()
+        {
+            CMediaRoom room = CallUp("2001", out Spy spy);
+            // the mp3 cannot be written: a folder has its name
+            string target = Path.Combine(_dir, "rec.mp3");
+            Directory.CreateDirectory(target);
+
+            Assert.Equal(0, room.StartRecord(target, EMediaFileType.MP3, false));
+            Thread.Sleep(300);
+            Assert.InRange(room.StopRecord(), 300, 3000);
+
+            Assert.False(Until(() => !File.Exists(Path.Combine(_dir, "rec.wav")), 500));
+        }
+
+        [Fact]
         public void StartRecordDuringARecordIsInProgressAndAHangUpClosesTheRecordWithItsDuration()
         {
             CMediaRoom room = CallUp("2001", out Spy spy);
