@@ -105,9 +105,8 @@ namespace Telvirex.TWS.MediaService
                 }
                 if (CConferenceSessionIdCache.Instance.IsSIPConferenceCreated(conferenceId) == false)
                 {
-                    // Raised with the current conference id even though the check uses
-                    // conferenceId.
-                    OnConferenceEvent(new CGenericMediaDeviceEvent(EGenericConferenceEvent.CONFERENCE_CREATED, _currentConferenceId, false));
+                    // Raised with the conference being joined, which the check uses too.
+                    OnConferenceEvent(new CGenericMediaDeviceEvent(EGenericConferenceEvent.CONFERENCE_CREATED, conferenceId, false));
                 }
                 if (err == 0 && _mediaControl != null && CConferenceSessionIdCache.Instance.IsSIPConferenceCreated(conferenceId))
                 {
@@ -115,16 +114,15 @@ namespace Telvirex.TWS.MediaService
                     // other join uses the current call.
                     String conferenceCcoId = isVideoCall ? CGenericCCo.GetActiveConnectionId(_currentVideoCco) : CGenericCCo.GetActiveConnectionId(CurrentCco);
                     // Registers this room in the conference cache and may set
-                    // _currentConferenceId. This must happen before the media join, which uses
-                    // _currentConferenceId.
+                    // _currentConferenceId. The media join below goes to the same conference.
                     err = JoinConference(conferenceId);
-                    if (_mediaControl.JoinConferenceCall(CConferenceSessionIdCache.Instance.GetConferenceIdForMediaControl(_currentConferenceId), conferenceCcoId) < 0)
+                    if (_mediaControl.JoinConferenceCall(CConferenceSessionIdCache.Instance.GetConferenceIdForMediaControl(conferenceId), conferenceCcoId) < 0)
                     {
                         err = -1;
                     }
                     else
                     {
-                        OnConferenceEvent(new CGenericMediaDeviceEvent(EGenericConferenceEvent.CONFEREE_CREATED, _currentConferenceId, false));
+                        OnConferenceEvent(new CGenericMediaDeviceEvent(EGenericConferenceEvent.CONFEREE_CREATED, conferenceId, false));
                     }
                 }
                 else if (_mediaControl == null)

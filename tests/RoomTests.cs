@@ -181,6 +181,25 @@ namespace MediaService.Tests
         }
 
         [Fact]
+        public void JoinConferenceMediaAnnouncesAndJoinsTheConferenceItIsGiven()
+        {
+            // a room with no conference of its own announces the one it joins
+            CMediaRoom room = InCall("2001");
+            string conf = NewConference(false);
+            Assert.Equal(0, room.JoinConferenceMedia(conf));
+            Assert.Equal(conf, room.WaitForConferenceEvent(1, EGenericConferenceEvent.CONFERENCE_CREATED, 1000)[0]._mediaDeviceEvent._conferenceId);
+            Assert.True(Conferences.IsConfereeRoomIdIn(conf, room.GetId()));
+
+            // a room of one conference joins the media of the other it is given
+            CMediaRoom other = InCall("2002");
+            string first = NewConference(true), second = NewConference(true);
+            other.SetConferenceId(first);
+            Assert.Equal(0, other.JoinConferenceMedia(second));
+            Assert.Contains(JoinLine(second, other), Trace());
+            Assert.DoesNotContain(JoinLine(first, other), Trace());
+        }
+
+        [Fact]
         public void PrivateConferenceIsAnnouncedUntilCreatedThenJoinedBesideThePublicOne()
         {
             CMediaRoom room = InCall("2002");
