@@ -631,14 +631,15 @@ namespace Telvirex.TWS.MediaService
                     Thread myThread;
 
                     // "TWS-MAL" runs the DLL-based thread; every other app goes to the VIS thread,
-                    // which only runs a script for "TWS-VIS".
+                    // which only runs a script for "TWS-VIS". Each thread runs the script given
+                    // here, with its parameters.
                     if (_tmpApp == "TWS-MAL")
                     {
-                        myThread = new Thread(StartDllThread);
+                        myThread = new Thread(() => StartDllThread(ScriptType, ScriptFile, ScriptParameters));
                     }
                     else
                     {
-                        myThread = new Thread(StartDllVISThread);
+                        myThread = new Thread(() => StartDllVISThread(ScriptParameters));
                     }
 
                     if (myThread != null)
@@ -724,7 +725,7 @@ namespace Telvirex.TWS.MediaService
             return Parameters;
         }
 
-        public void StartDllThread()
+        public void StartDllThread(EScriptType ScriptType, string ScriptFile, string ScriptParameters)
         {
             try
             {
@@ -748,11 +749,11 @@ namespace Telvirex.TWS.MediaService
                 }
                 // ----- end add 18/08/15 
 
-                if (string.IsNullOrEmpty(_defaultScriptFile) == false && _defaultScriptType == EScriptType.TWS_Script)
+                if (string.IsNullOrEmpty(ScriptFile) == false && ScriptType == EScriptType.TWS_Script)
                 {
-                    // The script setting is "<dll path>;<entry>"; a value without ";" makes
+                    // The script file is "<dll path>;<entry>"; a value without ";" makes
                     // info[1] throw, which the outer catch only logs.
-                    var info = _defaultScriptFile.Split(";".ToCharArray());
+                    var info = ScriptFile.Split(";".ToCharArray());
 
                     //Load (if not already done) the Script ex : Installation_Script.dll
                     if (File.Exists(info[0]))  // ----- begin update 18/08/15
@@ -797,9 +798,9 @@ namespace Telvirex.TWS.MediaService
 
                     try
                     {
-                        // The default parameters come before the computed ones in the parameter
+                        // The given parameters come before the computed ones in the parameter
                         // string.
-                        cscript.StartScript(_defaultScriptParam + ";" + parameters, this);
+                        cscript.StartScript(ScriptParameters + ";" + parameters, this);
                     }
                     catch (Exception ex)
                     {
@@ -819,7 +820,7 @@ namespace Telvirex.TWS.MediaService
             }
         }
 
-        public void StartDllVISThread()
+        public void StartDllVISThread(string ScriptParameters)
         {
             try
             {
@@ -850,7 +851,7 @@ namespace Telvirex.TWS.MediaService
 
                     try
                     {
-                        cscript.StartScript(_defaultScriptParam, this);
+                        cscript.StartScript(ScriptParameters, this);
                     }
                     catch (Exception ex)
                     {

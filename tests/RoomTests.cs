@@ -3,7 +3,6 @@ using System.CodeDom.Compiler;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Text.RegularExpressions;
 using System.Threading;
 using Telvirex.TWS.GenericClass;
@@ -349,7 +348,7 @@ namespace MediaService.Tests
         public void Job15_MailScriptRecordsTheCallerAfterTheBipUntilHashThenHangsUp()
         {
             CMediaRoom room = MailRoom();
-            room.SetDeviceScript(EScriptStartEvent.OnCIN, EScriptType.TWS_Script, "TWS_MailServerMainScript");
+            room.SetDeviceScript(EScriptStartEvent.OnCIN, EScriptType.TWS_Script, "");
             string dir = Path.Combine(CContext.Controllers.Parameters.GetSettingValue<string>("TWS_GLOBAL", "TwsDataDirectory", ""), "TWS_MailServer", "2101");
             if (Directory.Exists(dir))
             {
@@ -405,11 +404,10 @@ namespace MediaService.Tests
             CompilerResults compiled = new Microsoft.CSharp.CSharpCodeProvider().CompileAssemblyFromSource(options, source);
             Assert.False(compiled.Errors.HasErrors, string.Join("\n", compiled.Errors.Cast<CompilerError>()));
 
-            CMediaRoom room = _rooms.Booked("2101");
-            typeof(CMediaRoom).GetField("_defaultScriptFile", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(room, compiled.PathToAssembly + ";TinyScripts.CTinyScript");
-            typeof(CMediaRoom).GetField("_defaultScriptType", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(room, EScriptType.TWS_Script);
-            room._tmpApp = "TWS-MAL";
-            room.StartScript(EScriptType.TWS_Script, "TinyScript.dll", "");
+            // the script set for the room, not the mail application's own
+            CMediaRoom room = MailRoom();
+            room.SetDeviceScript(EScriptStartEvent.OnCIN, EScriptType.TWS_Script, compiled.PathToAssembly + ";TinyScripts.CTinyScript");
+            IncomingCallAnswered(room);
 
             Assert.True(WaitUntil(() => room.MonitorEventUserGuid == "tiny Device=2101", 3000));
             Assert.True(WaitUntil(() => room.CanStartScript, 1000));

@@ -105,7 +105,7 @@ namespace MediaService.Tests
                     Assert.NotEqual("", sessions.GetNewSessionId("2101", "user-2", false));
                     var mail = (CMediaRoom)Activator.GetObject(typeof(CMediaRoom), url + "MediaRoom2101");
                     mail.IsDeviceBooked = true;
-                    mail.SetDeviceScript(EScriptStartEvent.OnCIN, EScriptType.TWS_Script, "TWS_MailServerMainScript");
+                    mail.SetDeviceScript(EScriptStartEvent.OnCIN, EScriptType.TWS_Script, "");
                     service.StandardInput.WriteLine("call 0612345678 2101");
                     Assert.True(WaitUntil(() => mail.CCoState == ECCoState.Delivering, 5000));
                     Assert.Equal(0, mail.AnswerCallQueued());
