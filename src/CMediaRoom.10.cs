@@ -17,6 +17,9 @@ namespace Telvirex.TWS.MediaService
 
         #region Métier
         private static Dictionary<Int32, Queue<CGenericCCo>> dicQueueCCoEvtsList = new Dictionary<Int32, Queue<CGenericCCo>>();
+        private Thread _callEvtThread;
+        private Thread _dtmfEvtThread;
+        private Thread _voiceEvtThread;
         #endregion
 
         /// <summary>
@@ -538,16 +541,24 @@ namespace Telvirex.TWS.MediaService
                 // result back through QueueANYEvent and _evtANYEvent. That is what wakes the
                 // WaitOne below. The threads are not joined, so they can keep running after this
                 // method returns, and their late results stay queued for the next wait in the same
-                // session. They are background threads so they never keep the process alive.
-                Thread callEvt = new Thread(this.ThreadTargetCallEvt);
-                Thread dtmfEvt = new Thread(this.ThreadTargetDTMFEvt);
-                Thread voiceEvt = new Thread(this.ThreadTargetVoiceEvt);
-
-                callEvt.IsBackground = dtmfEvt.IsBackground = voiceEvt.IsBackground = true;
-
-                callEvt.Start(timeout);
-                dtmfEvt.Start(timeout);
-                voiceEvt.Start(timeout);
+                // session. A helper still running from an earlier wait serves this one too, so no
+                // second helper of its kind is started. They are background threads so they never
+                // keep the process alive.
+                if (_callEvtThread == null || !_callEvtThread.IsAlive)
+                {
+                    _callEvtThread = new Thread(this.ThreadTargetCallEvt) { IsBackground = true };
+                    _callEvtThread.Start(timeout);
+                }
+                if (_dtmfEvtThread == null || !_dtmfEvtThread.IsAlive)
+                {
+                    _dtmfEvtThread = new Thread(this.ThreadTargetDTMFEvt) { IsBackground = true };
+                    _dtmfEvtThread.Start(timeout);
+                }
+                if (_voiceEvtThread == null || !_voiceEvtThread.IsAlive)
+                {
+                    _voiceEvtThread = new Thread(this.ThreadTargetVoiceEvt) { IsBackground = true };
+                    _voiceEvtThread.Start(timeout);
+                }
 
                 now = DateTime.Now;
                 delta = dtEnd - now;

@@ -954,8 +954,12 @@ namespace Telvirex.TWS.MediaService
                 TimerCallback callbackThread = new TimerCallback(BookingDeviceTimeoutThread);
                 _deviceInactivityTimeOut = timeout;
                 // The timer is created with no due time or period, so it stays idle until
-                // SetLastDeviceAction changes it. Calling this again replaces the field and leaves
-                // the earlier timer instance as it was.
+                // SetLastDeviceAction changes it. Calling this again disposes the earlier timer
+                // before replacing it, so that one fires no more.
+                if (_timerBookingDevice != null)
+                {
+                    _timerBookingDevice.Dispose();
+                }
                 _timerBookingDevice = new System.Threading.Timer(callbackThread);
                 SetLastDeviceAction(true);
 
