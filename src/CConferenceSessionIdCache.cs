@@ -88,6 +88,7 @@ namespace Telvirex.TWS.MediaService
         /// <summary>
         ///     Return the conferenceIdMedia from the conferenceId
         ///     If conferenceIdMedia is -2 -> Media control server is not registred to the server
+        ///     (or no media channel was free when the conference was created)
         /// </summary>
         /// <param name="conferenceId"></param>
         /// <returns></returns>
@@ -407,12 +408,12 @@ namespace Telvirex.TWS.MediaService
                         lock (CConfSessionData.MediaControlConferenceIDListUsedOrNot)
                         {
                             // The id is the string kept by the entry, converted to an int and used
-                            // as the index of its used-or-not slot; a private conference's -1 holds
-                            // no slot and leaves the pool as it is. If the conversion or the slot
-                            // update throws, the error is only logged and the entry is still
-                            // removed below.
+                            // as the index of its used-or-not slot; a private conference's -1, or the
+                            // -2 of one that found no free channel, holds no slot and leaves the pool
+                            // as it is. If the conversion or the slot update throws, the error is
+                            // only logged and the entry is still removed below.
                             var conIdMedia = Convert.ToInt32(GetConferenceIdForMediaControl(confId));
-                            if (conIdMedia != -1)
+                            if (conIdMedia > 0)
                             {
                                 CConfSessionData.MediaControlConferenceIDListUsedOrNot[conIdMedia] = false;
                                 ClTrace.WriteLine("confId= " + confId + "with conIdMedia = " + conIdMedia +

@@ -199,7 +199,7 @@ namespace Telvirex.TWS.MediaService
 
     /// <summary>
     /// Conference data. Each public conference takes the lowest free media channel number from a
-    /// shared static pool.
+    /// shared static pool, or "-2" when none is free.
     /// </summary>
     public class CConfSessionData
     {
@@ -223,23 +223,27 @@ namespace Telvirex.TWS.MediaService
             get
             {
                 // The pool is built on first access. CountAllMediaChannels must be set before
-                // then, because later changes have no effect. The lazy build is not locked, so two
-                // first accesses at the same time could each create a pool.
-                if (_mediaControlConferenceIDListUsedOrNot == null)
+                // then, because later changes have no effect. The lazy build is locked, so two
+                // first accesses at the same time share one pool.
+                lock (typeof(CConfSessionData))
                 {
-                    int count = 100;
-                    ClTrace.WriteLine("CountAllMediaChannels = {0}", CountAllMediaChannels);
-                    _mediaControlConferenceIDListUsedOrNot = new Dictionary<int, bool>();
-                    // Keys run from 1 to 100. Keys up to CountAllMediaChannels start as used, so
-                    // only higher numbers are handed out. For example, with 10 channels the first
-                    // free key is 11, and with 100 or more none is free.
-                    for (int i = 0; i < count; i++)
+                    if (_mediaControlConferenceIDListUsedOrNot == null)
                     {
-                        bool vl = i < CountAllMediaChannels;
-                        _mediaControlConferenceIDListUsedOrNot.Add(i + 1, vl);
+                        int count = 100;
+                        ClTrace.WriteLine("CountAllMediaChannels = {0}", CountAllMediaChannels);
+                        _mediaControlConferenceIDListUsedOrNot = new Dictionary<int, bool>();
+                        // Keys run from 1 to 100. Keys above CountAllMediaChannels are no channel
+                        // and start as used, so only the existing channels are handed out. For
+                        // example, with 10 channels the keys 1 to 10 are free; 0 (not set) leaves
+                        // all 100 free.
+                        for (int i = 0; i < count; i++)
+                        {
+                            bool vl = CountAllMediaChannels > 0 && i >= CountAllMediaChannels;
+                            _mediaControlConferenceIDListUsedOrNot.Add(i + 1, vl);
+                        }
                     }
+                    return _mediaControlConferenceIDListUsedOrNot;
                 }
-                return _mediaControlConferenceIDListUsedOrNot;
             }
         }
 
@@ -358,7 +362,9 @@ namespace Telvirex.TWS.MediaService
                         this._confIdMediaControl = q[0].ToString();
                         ClTrace.WriteLine("_confIdMediaControl = " + this._confIdMediaControl);
                     }
-                    else this._confIdMediaControl = "1";
+                    // With no free key, "-2" (no media channel) is kept rather than a key that
+                    // another conference holds.
+                    else this._confIdMediaControl = "-2";
                 }
             }
             ClTrace.WriteLine("_confIdMediaControl = " + this._confIdMediaControl + " - _confId = " + this._confId + " - _sipConferenceRoomIsCreated=" + this._sipConferenceRoomIsCreated);

@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using Telvirex.TWS.GenericClass;
 using Telvirex.TWS.MediaService;
@@ -261,6 +262,59 @@ namespace MediaService.Tests
             Assert.Equal(ma.ToString(), Conferences.GetConferenceIdForMediaControl(c));
             Conferences.RemoveConferenceId(b);
             Conferences.RemoveConferenceId(c);
+        }
+
+        /// <summary>
+        /// Runs a test with a channel pool built afresh, as at the start of a service that set
+        /// CountAllMediaChannels, then puts the shared pool back.
+        /// </summary>
+        private static void WithMediaChannels(int channels, Action test)
+        {
+            FieldInfo pool = typeof(CConfSessionData).GetField("_mediaControlConferenceIDListUsedOrNot", BindingFlags.NonPublic | BindingFlags.Static);
+            lock (Conferences)
+            {
+                object saved = pool.GetValue(null);
+                int savedChannels = CConfSessionData.CountAllMediaChannels;
+                pool.SetValue(null, null);
+                CConfSessionData.CountAllMediaChannels = channels;
+                try
+                {
+                    test();
+                }
+                finally
+                {
+                    pool.SetValue(null, saved);
+                    CConfSessionData.CountAllMediaChannels = savedChannels;
+                }
+            }
+        }
+
+        [Fact]
+        public void TenMediaChannelsAreHandedOutFromOneAndNoHigherNumber()
+        {
+            WithMediaChannels(10, () =>
+            {
+                string a = Conferences.GetNewConferenceId(Domain);
+                Assert.Equal("1", Conferences.GetConferenceIdForMediaControl(a));
+                Assert.False(CConfSessionData.MediaControlConferenceIDListUsedOrNot[10]);
+                Assert.True(CConfSessionData.MediaControlConferenceIDListUsedOrNot[11]);
+                Conferences.RemoveConferenceId(a);
+            });
+        }
+
+        [Fact]
+        public void ConferenceFindingNoFreeMediaChannelTakesNoneOfAnotherConference()
+        {
+            WithMediaChannels(2, () =>
+            {
+                string a = Conferences.GetNewConferenceId(Domain), b = Conferences.GetNewConferenceId(Domain);
+                string c = Conferences.GetNewConferenceId(Domain);
+                Assert.Equal("-2", Conferences.GetConferenceIdForMediaControl(c));
+                Conferences.RemoveConferenceId(c);
+                Assert.True(CConfSessionData.MediaControlConferenceIDListUsedOrNot[1]);
+                Conferences.RemoveConferenceId(a);
+                Conferences.RemoveConferenceId(b);
+            });
         }
 
         [Fact]
