@@ -44,12 +44,15 @@ namespace Telvirex.TWS.MediaService
         {
             get
             {
-                // The check and the creation are not under a lock.
-                if (_instance == null)
+                // The check and the creation are under one lock, so only one cache is made.
+                lock (typeof(CConferenceSessionIdCache))
                 {
-                    _instance = new CConferenceSessionIdCache();
+                    if (_instance == null)
+                    {
+                        _instance = new CConferenceSessionIdCache();
+                    }
+                    return _instance;
                 }
-                return _instance;
             }
         }
 
@@ -207,10 +210,12 @@ namespace Telvirex.TWS.MediaService
                 if (!string.IsNullOrEmpty(sessionRoomId) &&
                     !Instance[confId].SessionRoomIDsAndCodes.ContainsKey(sessionRoomId))
                 {
-                    // Codes are not checked against codes already used by other rooms;
+                    // A code already held by a room of any conference is drawn again, because
                     // GetConferenceIdByConfereeCode returns the first conference that holds a
                     // matching code.
-                    var sessionRoomCode = NextRandom(1000, 9999);
+                    int sessionRoomCode;
+                    do sessionRoomCode = NextRandom(1000, 9999);
+                    while (GetConferenceIdByConfereeCode(sessionRoomCode) != "");
                     // A room that is already present keeps its first code, because this branch
                     // runs only for new room ids.
                     Instance[confId].SessionRoomIDsAndCodes.Add(sessionRoomId,

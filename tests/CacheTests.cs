@@ -318,6 +318,19 @@ namespace MediaService.Tests
         }
 
         [Fact]
+        public void ConfereeCodeFindsTheConferenceOfItsRoomAmongManyRooms()
+        {
+            var conferences = Enumerable.Range(0, 25).Select(i => Conferences.GetNewConferenceId(Domain)).ToList();
+            foreach (string id in conferences)
+                for (int r = 0; r < 20; r++)
+                    Conferences.Add(Domain, id, "room-code-" + id + "-" + r);
+            foreach (string id in conferences)
+                foreach (int code in Conferences[id].SessionRoomIDsAndCodes.Values)
+                    Assert.Equal(id, Conferences.GetConferenceIdByConfereeCode(code));
+            conferences.ForEach(id => Conferences.RemoveConferenceId(id));
+        }
+
+        [Fact]
         public void RoomCountsArePerConferenceNeverNegativeAndSumOnlyPublicConferencesOfTheDomain()
         {
             string domain = Guid.NewGuid().ToString();
