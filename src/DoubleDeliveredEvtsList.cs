@@ -86,19 +86,18 @@ namespace Telvirex.TWS.MediaService
                 // never recorded.
                 if (cco.m_Connections[0].m_currentState == EConnectionState.CONN_STATE_CONNECTED)
                 {
-                    // Contains runs before the lock below is taken. Two threads with the same call
-                    // may both pass this check before either adds its key.
-                    if (Contains(cco))
-                    {
-                        ClTrace.WriteLine("return false");
-                        return false;
-                    }
-
-                    // Reached only for a done or errored cco whose key is not yet present.
-                    // Contains returns true for every other cco and stops it before this point.
+                    // Contains runs under the same lock as the add below, so of two threads with
+                    // the same call only the first passes this check.
                     lock (this)
                     {
+                        if (Contains(cco))
+                        {
+                            ClTrace.WriteLine("return false");
+                            return false;
+                        }
 
+                        // Reached only for a done or errored cco whose key is not yet present.
+                        // Contains returns true for every other cco and stops it before this point.
                         string ccoId = cco.m_Connections[0].m_deviceNumber + "-" + cco.m_Connections[0].m_callLogId;
                         ClTrace.WriteLine("key = {0}", ccoId);
 

@@ -451,6 +451,28 @@ namespace MediaService.Tests
             Assert.False(list.Authorized(new CGenericCCo[0]));
         }
 
+        [Fact]
+        public void ConnectedCallAuthorizedFromTwoThreadsAtOnceIsDeliveredOnce()
+        {
+            var list = new DoubleDeliveredEvtsList();
+            for (int i = 0; i < 500; i++)
+            {
+                var start = new Barrier(2);
+                int delivered = 0;
+                ThreadStart authorize = () =>
+                {
+                    CGenericCCo cco = Cco(ECCoState.CCS_DONE, EConnectionState.Established, "log-twice-" + i);
+                    start.SignalAndWait();
+                    if (list.Authorized(cco)) Interlocked.Increment(ref delivered);
+                };
+                var other = new Thread(authorize);
+                other.Start();
+                authorize();
+                other.Join();
+                Assert.Equal(1, delivered);
+            }
+        }
+
         [Theory]
         [InlineData(ECCoState.Delivering, EConnectionState.Ringing, "log-r", true)]
         [InlineData(ECCoState.Delivering, EConnectionState.Established, "log-d", false)]
