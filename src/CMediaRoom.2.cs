@@ -37,10 +37,13 @@ namespace Telvirex.TWS.MediaService
                     // because the lookup key is found through _currentSessionRoomId, which is
                     // cleared further down. An empty key means nothing is cached and nothing is
                     // removed.
-                    string key = CSessionDeviceIDCache.Instance.GetKeyWithSessionRoomId(_currentSessionRoomId);
-                    if (!string.IsNullOrEmpty(key) && CSessionDeviceIDCache.Instance.ContainsKey(key))
+                    lock (CSessionDeviceIDCache.Instance)
                     {
-                        CSessionDeviceIDCache.Instance.Remove(key);
+                        string key = CSessionDeviceIDCache.Instance.GetKeyWithSessionRoomId(_currentSessionRoomId);
+                        if (!string.IsNullOrEmpty(key) && CSessionDeviceIDCache.Instance.ContainsKey(key))
+                        {
+                            CSessionDeviceIDCache.Instance.Remove(key);
+                        }
                     }
                     // While a call is still up, the connection is cleared first and the timer is
                     // left running. A later tick then finds the call free and takes the else

@@ -41,10 +41,13 @@ namespace Telvirex.TWS.MediaService
         {
             get
             {
-                if (_instance == null)
-                    _instance = new CSessionDeviceIDCache();
+                lock (typeof(CSessionDeviceIDCache))
+                {
+                    if (_instance == null)
+                        _instance = new CSessionDeviceIDCache();
 
-                return _instance;
+                    return _instance;
+                }
             }
         }
         #endregion
@@ -82,12 +85,15 @@ namespace Telvirex.TWS.MediaService
 
             // The two-argument Instance.Add resolves to the base Dictionary.Add, not to these
             // overloads.
-            if (!this.ContainsKey(key))
-                Instance.Add(key, new CSessionData(value, DateTime.Now, domainGuid, app, deviceNumber));
-            else
+            lock (this)
             {
-                Instance[key].SessionRoomID = value;
-                Instance[key].DeviceNumber = deviceNumber;
+                if (!this.ContainsKey(key))
+                    Instance.Add(key, new CSessionData(value, DateTime.Now, domainGuid, app, deviceNumber));
+                else
+                {
+                    Instance[key].SessionRoomID = value;
+                    Instance[key].DeviceNumber = deviceNumber;
+                }
             }
             
             // Starting here restarts cleanup after the timer stopped itself on an empty
@@ -135,11 +141,13 @@ namespace Telvirex.TWS.MediaService
                 //stop timer
                 if (_deleteTimer.Enabled)
                 {
-                    // This branch is reached only when the dictionary is empty, and the next Add
-                    // starts the timer again.
+                    // The count is read again under the lock Add starts the timer under, so an
+                    // entry added since the check above keeps the timer running; otherwise the
+                    // next Add starts it again.
                     lock (_deleteTimer)
                     {
-                        _deleteTimer.Stop();
+                        if (this.Count == 0)
+                            _deleteTimer.Stop();
                     }
                 }
             }
@@ -168,10 +176,13 @@ namespace Telvirex.TWS.MediaService
         public CResult<string> GetValue(string sessionId)
         {
             CResult<string> result = new CResult<string>();
-            if (!String.IsNullOrEmpty(sessionId) && Instance.ContainsKey(sessionId))
-                result.Result =  this[sessionId].SessionRoomID;
-            else
-                result.ErrorMessage = EError.SESSION_ID_NOT_EXIST.ToString();
+            lock (this)
+            {
+                if (!String.IsNullOrEmpty(sessionId) && Instance.ContainsKey(sessionId))
+                    result.Result =  this[sessionId].SessionRoomID;
+                else
+                    result.ErrorMessage = EError.SESSION_ID_NOT_EXIST.ToString();
+            }
             
             return result ;
         }
@@ -182,8 +193,11 @@ namespace Telvirex.TWS.MediaService
         public string GetDomainGuidWithSessionId(string sessionId)
         {
             string domainGuid = string.Empty;
-            if (!String.IsNullOrEmpty(sessionId) && ContainsKey(sessionId))
-                domainGuid = this[sessionId].DomainGuid;
+            lock (this)
+            {
+                if (!String.IsNullOrEmpty(sessionId) && ContainsKey(sessionId))
+                    domainGuid = this[sessionId].DomainGuid;
+            }
 
             return domainGuid;
         }
@@ -191,8 +205,11 @@ namespace Telvirex.TWS.MediaService
         public string GetAppWithSessionId(string sessionId)
         {
             string app = string.Empty;
-            if (!String.IsNullOrEmpty(sessionId) && ContainsKey(sessionId))
-                app = this[sessionId].ApplicationShortName;
+            lock (this)
+            {
+                if (!String.IsNullOrEmpty(sessionId) && ContainsKey(sessionId))
+                    app = this[sessionId].ApplicationShortName;
+            }
 
             return app;
         }
@@ -205,9 +222,12 @@ namespace Telvirex.TWS.MediaService
         public string GetUserGuidWithSessionRoomId(string sessionRoomId)
         {
             string userGuid = string.Empty;
-            string keySession = GetKeyWithSessionRoomId(sessionRoomId);
-            if (!String.IsNullOrEmpty(keySession) && ContainsKey(keySession))
-                userGuid = this[keySession].UserGuid;
+            lock (this)
+            {
+                string keySession = GetKeyWithSessionRoomId(sessionRoomId);
+                if (!String.IsNullOrEmpty(keySession) && ContainsKey(keySession))
+                    userGuid = this[keySession].UserGuid;
+            }
 
             return userGuid;
         }
@@ -223,7 +243,7 @@ namespace Telvirex.TWS.MediaService
             lock (this)
             {
                 List<string> listSessions = new List<string>();
-                string cNber = "";
+                string cNber = null;
                 string c2Nber = "";
                 string deviceNber = "";
                 string domainGuid = null;
@@ -231,8 +251,9 @@ namespace Telvirex.TWS.MediaService
                 {
                     // Normalized numbers are reused while consecutive entries share a domain.
                     // Entries are not grouped by domain, so a domain seen again later is
-                    // normalized again.
-                    if (domainGuid != entry.Value.DomainGuid)
+                    // normalized again. The first entry is always normalized (cNber is still
+                    // null), whatever its domain, null included.
+                    if (cNber == null || domainGuid != entry.Value.DomainGuid)
                     {
                         cNber = CContext.Controllers.DialingPlan.NormalizeNumberFromPbxToCaller(entry.Value.DomainGuid, contactNber);
                         c2Nber = CContext.Controllers.DialingPlan.NormalizeNumberFromPbxToCaller(entry.Value.DomainGuid, contact2Nber);
@@ -350,9 +371,12 @@ namespace Telvirex.TWS.MediaService
         public string GetAcceptVideoFromNumberWithSessionRoomId(string sessionRoomId)
         {
             string number = string.Empty;
-            string keySession = GetKeyWithSessionRoomId(sessionRoomId);
-            if (!String.IsNullOrEmpty(keySession) && ContainsKey(keySession))
-                number = this[keySession].AcceptVideoFrom;
+            lock (this)
+            {
+                string keySession = GetKeyWithSessionRoomId(sessionRoomId);
+                if (!String.IsNullOrEmpty(keySession) && ContainsKey(keySession))
+                    number = this[keySession].AcceptVideoFrom;
+            }
 
             return number;
         }
@@ -360,18 +384,24 @@ namespace Telvirex.TWS.MediaService
         public string GetAcceptFromNumberWithSessionRoomId(string sessionRoomId)
         {
             string number = string.Empty;
-            string keySession = GetKeyWithSessionRoomId(sessionRoomId);
-            if (!String.IsNullOrEmpty(keySession) && ContainsKey(keySession))
-                number = this[keySession].AcceptFrom;
+            lock (this)
+            {
+                string keySession = GetKeyWithSessionRoomId(sessionRoomId);
+                if (!String.IsNullOrEmpty(keySession) && ContainsKey(keySession))
+                    number = this[keySession].AcceptFrom;
+            }
 
             return number;
         }
         public string GetAcceptFrom2NumberWithSessionRoomId(string sessionRoomId)
         {
             string number = string.Empty;
-            string keySession = GetKeyWithSessionRoomId(sessionRoomId);
-            if (!String.IsNullOrEmpty(keySession) && ContainsKey(keySession))
-                number = this[keySession].AcceptFrom2;
+            lock (this)
+            {
+                string keySession = GetKeyWithSessionRoomId(sessionRoomId);
+                if (!String.IsNullOrEmpty(keySession) && ContainsKey(keySession))
+                    number = this[keySession].AcceptFrom2;
+            }
 
             return number;
         }
@@ -383,9 +413,12 @@ namespace Telvirex.TWS.MediaService
         public bool GetAcceptISForExternalAppWithSessionRoomId(string sessionRoomId)
         {
             bool accept = true;
-            string keySession = GetKeyWithSessionRoomId(sessionRoomId);
-            if (!String.IsNullOrEmpty(keySession) && ContainsKey(keySession))
-                accept = this[keySession].AcceptISForExternalApp;
+            lock (this)
+            {
+                string keySession = GetKeyWithSessionRoomId(sessionRoomId);
+                if (!String.IsNullOrEmpty(keySession) && ContainsKey(keySession))
+                    accept = this[keySession].AcceptISForExternalApp;
+            }
 
             return accept;
         }
