@@ -44,12 +44,15 @@ namespace Telvirex.TWS.MediaService
         {
             get
             {
-                // The check and the creation are not under a lock.
-                if (_instance == null)
+                // The check and the creation are under one lock, so only one cache is made.
+                lock (typeof(CConferenceSessionIdCache))
                 {
-                    _instance = new CConferenceSessionIdCache();
+                    if (_instance == null)
+                    {
+                        _instance = new CConferenceSessionIdCache();
+                    }
+                    return _instance;
                 }
-                return _instance;
             }
         }
 
@@ -88,6 +91,7 @@ namespace Telvirex.TWS.MediaService
         /// <summary>
         ///     Return the conferenceIdMedia from the conferenceId
         ///     If conferenceIdMedia is -2 -> Media control server is not registred to the server
+        ///     (or no media channel was free when the conference was created)
         /// </summary>
         /// <param name="conferenceId"></param>
         /// <returns></returns>
@@ -206,10 +210,12 @@ namespace Telvirex.TWS.MediaService
                 if (!string.IsNullOrEmpty(sessionRoomId) &&
                     !Instance[confId].SessionRoomIDsAndCodes.ContainsKey(sessionRoomId))
                 {
-                    // Codes are not checked against codes already used by other rooms;
+                    // A code already held by a room of any conference is drawn again, because
                     // GetConferenceIdByConfereeCode returns the first conference that holds a
                     // matching code.
-                    var sessionRoomCode = NextRandom(1000, 9999);
+                    int sessionRoomCode;
+                    do sessionRoomCode = NextRandom(1000, 9999);
+                    while (GetConferenceIdByConfereeCode(sessionRoomCode) != "");
                     // A room that is already present keeps its first code, because this branch
                     // runs only for new room ids.
                     Instance[confId].SessionRoomIDsAndCodes.Add(sessionRoomId,
@@ -407,12 +413,12 @@ namespace Telvirex.TWS.MediaService
                         lock (CConfSessionData.MediaControlConferenceIDListUsedOrNot)
                         {
                             // The id is the string kept by the entry, converted to an int and used
-                            // as the index of its used-or-not slot; a private conference's -1 holds
-                            // no slot and leaves the pool as it is. If the conversion or the slot
-                            // update throws, the error is only logged and the entry is still
-                            // removed below.
+                            // as the index of its used-or-not slot; a private conference's -1, or the
+                            // -2 of one that found no free channel, holds no slot and leaves the pool
+                            // as it is. If the conversion or the slot update throws, the error is
+                            // only logged and the entry is still removed below.
                             var conIdMedia = Convert.ToInt32(GetConferenceIdForMediaControl(confId));
-                            if (conIdMedia != -1)
+                            if (conIdMedia > 0)
                             {
                                 CConfSessionData.MediaControlConferenceIDListUsedOrNot[conIdMedia] = false;
                                 ClTrace.WriteLine("confId= " + confId + "with conIdMedia = " + conIdMedia +

@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using Telvirex.TWS.GenericClass;
 using Telvirex.TWS.MediaService;
@@ -263,6 +264,72 @@ namespace MediaService.Tests
             Conferences.RemoveConferenceId(c);
         }
 
+        /// <summary>
+        /// Runs a test with a channel pool built afresh, as at the start of a service that set
+        /// CountAllMediaChannels, then puts the shared pool back.
+        /// </summary>
+        private static void WithMediaChannels(int channels, Action test)
+        {
+            FieldInfo pool = typeof(CConfSessionData).GetField("_mediaControlConferenceIDListUsedOrNot", BindingFlags.NonPublic | BindingFlags.Static);
+            lock (Conferences)
+            {
+                object saved = pool.GetValue(null);
+                int savedChannels = CConfSessionData.CountAllMediaChannels;
+                pool.SetValue(null, null);
+                CConfSessionData.CountAllMediaChannels = channels;
+                try
+                {
+                    test();
+                }
+                finally
+                {
+                    pool.SetValue(null, saved);
+                    CConfSessionData.CountAllMediaChannels = savedChannels;
+                }
+            }
+        }
+
+        [Fact]
+        public void TenMediaChannelsAreHandedOutFromOneAndNoHigherNumber()
+        {
+            WithMediaChannels(10, () =>
+            {
+                string a = Conferences.GetNewConferenceId(Domain);
+                Assert.Equal("1", Conferences.GetConferenceIdForMediaControl(a));
+                Assert.False(CConfSessionData.MediaControlConferenceIDListUsedOrNot[10]);
+                Assert.True(CConfSessionData.MediaControlConferenceIDListUsedOrNot[11]);
+                Conferences.RemoveConferenceId(a);
+            });
+        }
+
+        [Fact]
+        public void ConferenceFindingNoFreeMediaChannelTakesNoneOfAnotherConference()
+        {
+            WithMediaChannels(2, () =>
+            {
+                string a = Conferences.GetNewConferenceId(Domain), b = Conferences.GetNewConferenceId(Domain);
+                string c = Conferences.GetNewConferenceId(Domain);
+                Assert.Equal("-2", Conferences.GetConferenceIdForMediaControl(c));
+                Conferences.RemoveConferenceId(c);
+                Assert.True(CConfSessionData.MediaControlConferenceIDListUsedOrNot[1]);
+                Conferences.RemoveConferenceId(a);
+                Conferences.RemoveConferenceId(b);
+            });
+        }
+
+        [Fact]
+        public void ConfereeCodeFindsTheConferenceOfItsRoomAmongManyRooms()
+        {
+            var conferences = Enumerable.Range(0, 25).Select(i => Conferences.GetNewConferenceId(Domain)).ToList();
+            foreach (string id in conferences)
+                for (int r = 0; r < 20; r++)
+                    Conferences.Add(Domain, id, "room-code-" + id + "-" + r);
+            foreach (string id in conferences)
+                foreach (int code in Conferences[id].SessionRoomIDsAndCodes.Values)
+                    Assert.Equal(id, Conferences.GetConferenceIdByConfereeCode(code));
+            conferences.ForEach(id => Conferences.RemoveConferenceId(id));
+        }
+
         [Fact]
         public void RoomCountsArePerConferenceNeverNegativeAndSumOnlyPublicConferencesOfTheDomain()
         {
@@ -382,6 +449,28 @@ namespace MediaService.Tests
             Thread.Sleep(3300);
             Assert.True(list.Authorized(new[] { Cco(ECCoState.CCS_DONE, EConnectionState.Established, "log-21") }));
             Assert.False(list.Authorized(new CGenericCCo[0]));
+        }
+
+        [Fact]
+        public void ConnectedCallAuthorizedFromTwoThreadsAtOnceIsDeliveredOnce()
+        {
+            var list = new DoubleDeliveredEvtsList();
+            for (int i = 0; i < 500; i++)
+            {
+                var start = new Barrier(2);
+                int delivered = 0;
+                ThreadStart authorize = () =>
+                {
+                    CGenericCCo cco = Cco(ECCoState.CCS_DONE, EConnectionState.Established, "log-twice-" + i);
+                    start.SignalAndWait();
+                    if (list.Authorized(cco)) Interlocked.Increment(ref delivered);
+                };
+                var other = new Thread(authorize);
+                other.Start();
+                authorize();
+                other.Join();
+                Assert.Equal(1, delivered);
+            }
         }
 
         [Theory]
