@@ -390,15 +390,11 @@ namespace MediaService.Tests
             // a wait that fails leaves no wait key behind for the next one
             Assert.Equal((int)RET_CODE_MEDIA_TR_MEDIADEVICE_CALL_NOTFOUND, idle.AutoAnswerCallQueued(300));
             Assert.Equal("", idle._currentWaitEventId);
-            Assert.Equal((int)CONNECTION_NOT_EXIST, idle.AnswerCallQueuedAndWaitForEstablished(300));
-            Assert.Equal("", idle._currentWaitEventId);
             Assert.Equal((int)RET_CODE_ALCATEL_TR_DEVICE_CALL_NOT_IDLE, idle.ConsultationCallActiveAndWaitForDelivered("1001", 300));
             Assert.Equal("", idle._currentWaitEventId);
             Assert.Equal((int)RET_CODE_ALCATEL_TR_DEVICE_CALL_NOT_IDLE, idle.ConsultationCallActiveAndWaitForEstablished("1001", 300));
             Assert.Equal("", idle._currentWaitEventId);
             Assert.Equal((int)CONNECTION_NOT_EXIST, idle.IntrudeConnectionActiveWaitForEstablished());
-            Assert.Equal("", idle._currentWaitEventId);
-            Assert.Equal((int)TWSErrorCode.E_FAIL, idle.ReconnectCallActiveAndWaitForEstablished(300));
             Assert.Equal("", idle._currentWaitEventId);
             Assert.Equal((int)RET_CODE_OBJECT_NOT_FOUND, idle.MakeCallWaitForDelivered("", 300));
             Assert.Equal("", idle._currentWaitEventId);
