@@ -210,12 +210,14 @@ namespace Telvirex.TWS.MediaService
                 if (!string.IsNullOrEmpty(sessionRoomId) &&
                     !Instance[confId].SessionRoomIDsAndCodes.ContainsKey(sessionRoomId))
                 {
-                    // A code already held by a room of any conference is drawn again, because
-                    // GetConferenceIdByConfereeCode returns the first conference that holds a
-                    // matching code.
+                    // A code already held by a room of any conference, one with an empty id
+                    // included, is drawn again, because GetConferenceIdByConfereeCode returns the
+                    // first conference that holds a matching code.
                     int sessionRoomCode;
-                    do sessionRoomCode = NextRandom(1000, 9999);
-                    while (GetConferenceIdByConfereeCode(sessionRoomCode) != "");
+                    do
+                    {
+                        sessionRoomCode = NextRandom(1000, 9999);
+                    } while (Values.Any(c => c != null && c.SessionRoomIDsAndCodes != null && c.SessionRoomIDsAndCodes.ContainsValue(sessionRoomCode)));
                     // A room that is already present keeps its first code, because this branch
                     // runs only for new room ids.
                     Instance[confId].SessionRoomIDsAndCodes.Add(sessionRoomId,
