@@ -91,7 +91,7 @@ namespace Telvirex.TWS.MediaService
                 CGenericEvent nevt = CGenericCCo.NormalizeCallEvent(_domainGuid, evt);
                 ccoList = nevt.genericCallEvent;
 
-                string cureferenceId = this._currentConferenceId;
+                string currentConferenceId = this._currentConferenceId;
 
                 string sessionkey = CSessionDeviceIDCache.Instance.GetKeyWithSessionRoomId(_currentSessionRoomId);
 
@@ -128,17 +128,17 @@ namespace Telvirex.TWS.MediaService
                         // delayed by it.
                         if (conn != null && conn.m_currentState == EConnectionState.Established)
                         {
-                            mdevt = new CGenericMediaDeviceEvent(EGenericConferenceEvent.Left, cureferenceId);
+                            mdevt = new CGenericMediaDeviceEvent(EGenericConferenceEvent.Left, currentConferenceId);
 
-                            evtThread.Start(new Tuple<string, string, CGenericCCo[], CGenericMediaDeviceEvent[]>(sessionkey, cureferenceId, ccoList, new CGenericMediaDeviceEvent[1] { mdevt }));
+                            evtThread.Start(new Tuple<string, string, CGenericCCo[], CGenericMediaDeviceEvent[]>(sessionkey, currentConferenceId, ccoList, new CGenericMediaDeviceEvent[1] { mdevt }));
                             this._currentVideoWork = EDeviceWorkType.CONFERENCE_JOIN;
                             JoinConferenceMedia(this._currentConferenceId, true);
                         }
                         else if (conn != null && conn.m_currentState == EConnectionState.Disconnected)
                         {
-                            mdevt = new CGenericMediaDeviceEvent(EGenericConferenceEvent.DisConnected, cureferenceId);
+                            mdevt = new CGenericMediaDeviceEvent(EGenericConferenceEvent.DisConnected, currentConferenceId);
 
-                            evtThread.Start(new Tuple<string, string, CGenericCCo[], CGenericMediaDeviceEvent[]>(sessionkey, cureferenceId, ccoList, new CGenericMediaDeviceEvent[1] { mdevt }));
+                            evtThread.Start(new Tuple<string, string, CGenericCCo[], CGenericMediaDeviceEvent[]>(sessionkey, currentConferenceId, ccoList, new CGenericMediaDeviceEvent[1] { mdevt }));
                             this._currentVideoWork = EDeviceWorkType.NONE;
                             onCCoVideoFree(ccoList[0]);
                         }                        
@@ -171,17 +171,17 @@ namespace Telvirex.TWS.MediaService
                             // is raised.
                             if (ccoList[0] != null && ccoList[0].m_ccoState == ECCoState.Free)
                             {
-                                EGenericVoiceEvent voicEvt = this._currentPlayWork == EDeviceWorkType.PLAY ? EGenericVoiceEvent.PlaybackCompleted : this._currentRecWork == EDeviceWorkType.RECORD ? EGenericVoiceEvent.RecordCompleted : EGenericVoiceEvent.None;
-                                if (voicEvt != EGenericVoiceEvent.None)
+                                EGenericVoiceEvent voiceEvt = this._currentPlayWork == EDeviceWorkType.PLAY ? EGenericVoiceEvent.PlaybackCompleted : this._currentRecWork == EDeviceWorkType.RECORD ? EGenericVoiceEvent.RecordCompleted : EGenericVoiceEvent.None;
+                                if (voiceEvt != EGenericVoiceEvent.None)
                                 {
-                                    OnMediaDeviceEvent(new CGenericMediaDeviceEvent(voicEvt, ""));
+                                    OnMediaDeviceEvent(new CGenericMediaDeviceEvent(voiceEvt, ""));
                                 }
                             }
 
                             // The raw CCo list is forwarded on the background thread before the
                             // state switch runs. Session listeners therefore get the event even if
                             // the handling below blocks, for example during accept or reject.
-                            evtThread.Start(new Tuple<string, string, CGenericCCo[], CGenericMediaDeviceEvent[]>(sessionkey, cureferenceId, ccoList, null));
+                            evtThread.Start(new Tuple<string, string, CGenericCCo[], CGenericMediaDeviceEvent[]>(sessionkey, currentConferenceId, ccoList, null));
 
                             TWS_Logger.ClTrace.WriteLine("CGenericCCo[]: {0}, no conn", ccoList[0].m_ccoState.ToString());
 
@@ -324,14 +324,14 @@ namespace Telvirex.TWS.MediaService
                             // the monitor notification below.
                             _evtVoiceEvent.Set();
 
-                            CGenericMediaDeviceEvent genericlMediaEvt2 = TWS_Constants.CTools.CopyObject<CGenericMediaDeviceEvent, CGenericMediaDeviceEvent>(genericMediaEvt);
-                            genericlMediaEvt2._voiceEvent = EGenericVoiceEvent.RecordCompleted;
+                            CGenericMediaDeviceEvent recordCompletedEvt = TWS_Constants.CTools.CopyObject<CGenericMediaDeviceEvent, CGenericMediaDeviceEvent>(genericMediaEvt);
+                            recordCompletedEvt._voiceEvent = EGenericVoiceEvent.RecordCompleted;
                             // After this 500 ms pause, the synthesized RecordCompleted re-enters
                             // this method. Monitors therefore receive both RecordStopped and
                             // RecordCompleted, in that order, and this call returns only after the
                             // nested one finishes.
                             Thread.Sleep(500);
-                            OnMediaDeviceEvent(genericlMediaEvt2);
+                            OnMediaDeviceEvent(recordCompletedEvt);
                             break;
                         }
                     case EGenericVoiceEvent.gen_EVENT_VOICE_CHANNEL_ERROR:
