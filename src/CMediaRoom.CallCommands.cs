@@ -59,7 +59,7 @@ namespace Telvirex.TWS.MediaService
                 if (CGenericCCo.GetState(CurrentCco) == ECCoState.ECCoSTATE_ALERTING && this._currentDir == EConnectionDirection.CTI_CONNECTION_DIR_IN)
                 {
                     TWS_Logger.ClTrace.WriteLine("(dev={0}, timeout={1}) AnswerCall", _deviceNumber, timeout);
-                    iRet = (int)_genericMonitor.AnswerCall(CGenericCCo.GetActiveConnectionId(CurrentCco), _deviceNumber);
+                    iRet = _genericMonitor.AnswerCall(CGenericCCo.GetActiveConnectionId(CurrentCco), _deviceNumber);
                 }
 
             }
@@ -105,7 +105,7 @@ namespace Telvirex.TWS.MediaService
             try
             {
                 if (_genericMonitor != null)
-                    iRet = (int)_genericMonitor.RejectOfferingCall(CGenericCCo.GetActiveConnectionId(CurrentCco), _deviceNumber);
+                    iRet = _genericMonitor.RejectOfferingCall(CGenericCCo.GetActiveConnectionId(CurrentCco), _deviceNumber);
                 else
                     iRet = (int)EError.RET_CODE_GENERIC_MONITOR_IS_NULL;
 
@@ -132,7 +132,7 @@ namespace Telvirex.TWS.MediaService
             try
             {
                 if (_genericMonitor != null)
-                    iRet = (int)_genericMonitor.RejectOfferingCall(szCall, _deviceNumber);
+                    iRet = _genericMonitor.RejectOfferingCall(szCall, _deviceNumber);
                 else
                     iRet = (int)EError.RET_CODE_GENERIC_MONITOR_IS_NULL;
 
@@ -167,7 +167,7 @@ namespace Telvirex.TWS.MediaService
                         conn = CGenericCCo.GetActiveConnection(this._currentVideoCco);
                         if (conn != null)
                         {
-                            iRet = (int)_genericMonitor.ClearConnection(conn.m_connectionId, _deviceNumber);
+                            iRet = _genericMonitor.ClearConnection(conn.m_connectionId, _deviceNumber);
                         }
                     }
                     else
@@ -180,7 +180,7 @@ namespace Telvirex.TWS.MediaService
                     conn = CGenericCCo.GetActiveConnection(GetCurrentCco());
                     if (conn != null)
                     {
-                        iRet = (int)_genericMonitor.ClearConnection(conn.m_connectionId, _deviceNumber);
+                        iRet = _genericMonitor.ClearConnection(conn.m_connectionId, _deviceNumber);
                     }
                     else
                     {
@@ -216,7 +216,7 @@ namespace Telvirex.TWS.MediaService
 
                 if (conn != null)
                 {
-                    iRet = (int)_genericMonitor.ClearConnection(conn.m_connectionId, _deviceNumber);
+                    iRet = _genericMonitor.ClearConnection(conn.m_connectionId, _deviceNumber);
 
                 }
                 else
@@ -285,7 +285,7 @@ namespace Telvirex.TWS.MediaService
             try
             {
                 if (_genericMonitor != null)
-                    iRet = (int)_genericMonitor.ClearConnection(c, _deviceNumber);
+                    iRet = _genericMonitor.ClearConnection(c, _deviceNumber);
                 else
                     iRet = (int)EError.RET_CODE_GENERIC_MONITOR_IS_NULL;
 
@@ -321,7 +321,7 @@ namespace Telvirex.TWS.MediaService
                         // FreeBookingDeviceTimeOut before it is sent.
                         System.Threading.Thread.Sleep(FreeBookingDeviceTimeOut);
                     }
-                    iRet = (int)_genericMonitor.ConferenceCallActive(_deviceNumber);
+                    iRet = _genericMonitor.ConferenceCallActive(_deviceNumber);
                 }
                 else
                     iRet = (int)EError.RET_CODE_GENERIC_MONITOR_IS_NULL;
@@ -369,7 +369,7 @@ namespace Telvirex.TWS.MediaService
                         this._evtWaitConsultationCallEvent.Reset();
                         szLastMadeCallId = CGenericCCo.GetActiveConnectionId(CurrentCco);
 
-                        iRet = (int)_genericMonitor.MakeCallWithID(_deviceNumber, szTo, _currentSessionRoomId);
+                        iRet = _genericMonitor.MakeCallWithID(_deviceNumber, szTo, _currentSessionRoomId);
                         Thread trdWaitEvent = new Thread(ConsultationCallWaitEventThread);
                         trdWaitEvent.Start(szLastMadeCallId);
                     }
@@ -425,7 +425,7 @@ namespace Telvirex.TWS.MediaService
                     {
                         this._evtWaitConsultationCallEvent.Reset();
                         szLastMadeCallId = CGenericCCo.GetActiveConnectionId(CurrentCco);
-                        iRet = (int)_genericMonitor.MakeCallWithID(_deviceNumber, szTo,_currentSessionRoomId);
+                        iRet = _genericMonitor.MakeCallWithID(_deviceNumber, szTo,_currentSessionRoomId);
                         Thread trdWaitEvent = new Thread(ConsultationCallWaitEventThread);
                         trdWaitEvent.Start(szLastMadeCallId);
                     }
@@ -633,7 +633,7 @@ namespace Telvirex.TWS.MediaService
                     {
                         this._evtWaitConsultationCallEvent.Reset();
                         szLastMadeCallId = CGenericCCo.GetActiveConnectionId(CurrentCco);
-                        iRet = (int)_genericMonitor.MakeCallWithID(_deviceNumber, szTo, _currentSessionRoomId);
+                        iRet = _genericMonitor.MakeCallWithID(_deviceNumber, szTo, _currentSessionRoomId);
                         Thread trdWaitEvent = new Thread(ConsultationCallWaitEventThread);
                         trdWaitEvent.Start(szLastMadeCallId);
 
@@ -688,7 +688,7 @@ namespace Telvirex.TWS.MediaService
                 szTo = CContext.Controllers.DialingPlan.NormalizeNumberFromCallerToPbx(_domainGuid, szTo);
 
                 if (_genericMonitor != null)
-                    return (int)_genericMonitor.DivertCall(szCall, _deviceNumber, szTo);
+                    return _genericMonitor.DivertCall(szCall, _deviceNumber, szTo);
                 else
                     return (int)EError.RET_CODE_GENERIC_MONITOR_IS_NULL;
             }
@@ -711,7 +711,7 @@ namespace Telvirex.TWS.MediaService
                 szTo = CContext.Controllers.DialingPlan.NormalizeNumberFromCallerToPbx(_domainGuid, szTo);
 
                 if (_genericMonitor != null)
-                    return (int)_genericMonitor.DivertCall(CGenericCCo.GetActiveConnectionId(CurrentCco), _deviceNumber, szTo);
+                    return _genericMonitor.DivertCall(CGenericCCo.GetActiveConnectionId(CurrentCco), _deviceNumber, szTo);
                 else
                     return (int)EError.RET_CODE_GENERIC_MONITOR_IS_NULL;
             }
@@ -733,7 +733,7 @@ namespace Telvirex.TWS.MediaService
                 szTo = CContext.Controllers.DialingPlan.NormalizeNumberFromCallerToPbx(_domainGuid, szTo);
 
                 if (_genericMonitor != null)
-                    return (int)_genericMonitor.DivertCall(CGenericCCo.GetActiveConnectionId(CurrentCco), _deviceNumber, szTo);
+                    return _genericMonitor.DivertCall(CGenericCCo.GetActiveConnectionId(CurrentCco), _deviceNumber, szTo);
                 else
                     return (int)EError.RET_CODE_GENERIC_MONITOR_IS_NULL;
             }
@@ -752,7 +752,7 @@ namespace Telvirex.TWS.MediaService
             try
             {
                 if (_genericMonitor != null)
-                    return (int)_genericMonitor.HoldCall(CGenericCCo.GetActiveConnectionId(CurrentCco), _deviceNumber);
+                    return _genericMonitor.HoldCall(CGenericCCo.GetActiveConnectionId(CurrentCco), _deviceNumber);
                 else
                     return (int)EError.RET_CODE_GENERIC_MONITOR_IS_NULL;
 
@@ -774,7 +774,7 @@ namespace Telvirex.TWS.MediaService
             try
             {
                 if (_genericMonitor != null)
-                    return (int)_genericMonitor.HoldCall(szCall, _deviceNumber);
+                    return _genericMonitor.HoldCall(szCall, _deviceNumber);
                 else
                     return (int)EError.RET_CODE_GENERIC_MONITOR_IS_NULL;
 
@@ -798,7 +798,7 @@ namespace Telvirex.TWS.MediaService
                 SetLastDeviceAction(false);
 
                 if (_genericMonitor != null)
-                    return (int)_genericMonitor.IntrudeConnection(CGenericCCo.GetActiveConnectionId(CurrentCco), _deviceNumber);
+                    return _genericMonitor.IntrudeConnection(CGenericCCo.GetActiveConnectionId(CurrentCco), _deviceNumber);
                 else
                     return (int)EError.RET_CODE_GENERIC_MONITOR_IS_NULL;
 
@@ -833,7 +833,7 @@ namespace Telvirex.TWS.MediaService
                 if (_genericMonitor != null)
                 {
 
-                    iRet = (int)_genericMonitor.IntrudeConnection(CGenericCCo.GetActiveConnectionId(CurrentCco), _deviceNumber);
+                    iRet = _genericMonitor.IntrudeConnection(CGenericCCo.GetActiveConnectionId(CurrentCco), _deviceNumber);
 
                 }
                 else
@@ -930,7 +930,7 @@ namespace Telvirex.TWS.MediaService
             try
             {
                 if (_genericMonitor != null)
-                    return (int)_genericMonitor.TransferCall(szCall, device, szHeldCall, heldDevice);
+                    return _genericMonitor.TransferCall(szCall, device, szHeldCall, heldDevice);
                 else
                     return (int)EError.RET_CODE_GENERIC_MONITOR_IS_NULL;
             }
@@ -950,7 +950,7 @@ namespace Telvirex.TWS.MediaService
             try
             {
                 if (_genericMonitor != null)
-                    return (int)_genericMonitor.TransferCallActive(szTo);
+                    return _genericMonitor.TransferCallActive(szTo);
                 else
                     return (int)EError.RET_CODE_GENERIC_MONITOR_IS_NULL;
             }
@@ -983,7 +983,7 @@ namespace Telvirex.TWS.MediaService
 
 
                     if (_genericMonitor != null)
-                        iRet = (int)_genericMonitor.MakeCallWithID(_deviceNumber, GetNumberWithByPassCode(szTo),_currentSessionRoomId);
+                        iRet = _genericMonitor.MakeCallWithID(_deviceNumber, GetNumberWithByPassCode(szTo),_currentSessionRoomId);
                     else
                         iRet = (int)EError.RET_CODE_GENERIC_MONITOR_IS_NULL;
 
@@ -1030,7 +1030,7 @@ namespace Telvirex.TWS.MediaService
                     if (!this.IsAudioAndVideoCall)
                     {
                         if (_genericMonitor != null)
-                            iRet = (int)_genericMonitor.MakeCallVideo(_deviceNumber, szTo, type, ipAddress, _currentSessionRoomId);
+                            iRet = _genericMonitor.MakeCallVideo(_deviceNumber, szTo, type, ipAddress, _currentSessionRoomId);
                         else
                             return (int)EError.RET_CODE_GENERIC_MONITOR_IS_NULL;
                     }
@@ -1082,7 +1082,7 @@ namespace Telvirex.TWS.MediaService
 
 
                     if (_genericMonitor != null)
-                        iRet = (int)_genericMonitor.MakeCallWithID(_deviceNumber, GetNumberWithByPassCode(szTo),_currentSessionRoomId);
+                        iRet = _genericMonitor.MakeCallWithID(_deviceNumber, GetNumberWithByPassCode(szTo),_currentSessionRoomId);
                     else
                         return (int)EError.RET_CODE_GENERIC_MONITOR_IS_NULL;
 

@@ -888,7 +888,7 @@ namespace Telvirex.TWS.MediaService
             {
                 if (_genericMonitor != null)
                 {
-                    lngReturn = (int)_genericMonitor.AnswerCall(CGenericCCo.GetActiveConnectionId(CurrentCco), _deviceNumber);
+                    lngReturn = _genericMonitor.AnswerCall(CGenericCCo.GetActiveConnectionId(CurrentCco), _deviceNumber);
                 }
                 else
                 {
@@ -935,7 +935,7 @@ namespace Telvirex.TWS.MediaService
                 if (_genericMonitor != null)
                 {
                     TWS_Logger.ClTrace.WriteLine("(dev={0}, timeout={1}) AnswerCall", _deviceNumber, timeout);
-                    lngReturn = (int)_genericMonitor.AnswerCall(CGenericCCo.GetActiveConnectionId(CurrentCco), _deviceNumber);
+                    lngReturn = _genericMonitor.AnswerCall(CGenericCCo.GetActiveConnectionId(CurrentCco), _deviceNumber);
                 }
                 else
                 {

@@ -158,13 +158,12 @@ namespace Telvirex.TWS.MediaService
             }
             if (!MSRHEADCHANNELDic.ContainsKey(domainGuid))
             {
-                var test = "";
-                test = CContext.Controllers.Parameters.GetValue<string>(
+                string value = CContext.Controllers.Parameters.GetValue<string>(
                     "AudioChannelHeadPool",
                     "",
                     domainGuid,
                     CTwsApplicationsGuids.Parse(CTwsApplicationsGuids.MSR));
-                MSRHEADCHANNELDic.Add(domainGuid, test);
+                MSRHEADCHANNELDic.Add(domainGuid, value);
             }
             CLogger.Info("return " + MSRHEADCHANNELDic[domainGuid]);
             return MSRHEADCHANNELDic[domainGuid];
@@ -178,13 +177,12 @@ namespace Telvirex.TWS.MediaService
             }
             if (!MALHEADCHANNELDic.ContainsKey(domainGuid))
             {
-                var test = "";
-                test = CContext.Controllers.Parameters.GetValue<string>(
+                string value = CContext.Controllers.Parameters.GetValue<string>(
                     "TWSMALHEADCHANNEL",
                     "",
                     domainGuid,
                     CTwsApplicationsGuids.Parse(CTwsApplicationsGuids.MSR));
-                MALHEADCHANNELDic.Add(domainGuid, test);
+                MALHEADCHANNELDic.Add(domainGuid, value);
             }
             CLogger.Info("return " + MALHEADCHANNELDic[domainGuid]);
             return MALHEADCHANNELDic[domainGuid];
@@ -198,13 +196,12 @@ namespace Telvirex.TWS.MediaService
             }
             if (!RULHEADCHANNELDic.ContainsKey(domainGuid))
             {
-                var test = "";
-                test = CContext.Controllers.Parameters.GetValue<string>(
+                string value = CContext.Controllers.Parameters.GetValue<string>(
                     "TWSRULHEADCHANNEL",
                     "",
                     domainGuid,
                     CTwsApplicationsGuids.Parse(CTwsApplicationsGuids.MSR));
-                RULHEADCHANNELDic.Add(domainGuid, test);
+                RULHEADCHANNELDic.Add(domainGuid, value);
             }
             CLogger.Info("return " + RULHEADCHANNELDic[domainGuid]);
             return RULHEADCHANNELDic[domainGuid];
@@ -220,13 +217,12 @@ namespace Telvirex.TWS.MediaService
             }
             if (!USESTANDARDAUDIOCHANNELDic.ContainsKey(domainGuid))
             {
-                bool test = false;
-                test = CContext.Controllers.Parameters.GetValue<bool>(
+                bool value = CContext.Controllers.Parameters.GetValue<bool>(
                     "USESTANDARDAUDIOCHANNEL",
                     false,
                     domainGuid,
                     CTwsApplicationsGuids.Parse(CTwsApplicationsGuids.MSR));
-                USESTANDARDAUDIOCHANNELDic.Add(domainGuid, test);
+                USESTANDARDAUDIOCHANNELDic.Add(domainGuid, value);
             }
             CLogger.Info("return " + USESTANDARDAUDIOCHANNELDic[domainGuid]);
             return USESTANDARDAUDIOCHANNELDic[domainGuid];
@@ -240,14 +236,13 @@ namespace Telvirex.TWS.MediaService
             }
             if (!USE1AUDIOCHANNELPOOLDic.ContainsKey(domainGuid))
             {
-                bool test = false;
                 // This is the only one of these settings whose default is true.
-                test = CContext.Controllers.Parameters.GetValue<bool>(
+                bool value = CContext.Controllers.Parameters.GetValue<bool>(
                     "USE1AUDIOCHANNELPOOL",
                     true,
                     domainGuid,
                     CTwsApplicationsGuids.Parse(CTwsApplicationsGuids.MSR));
-                USE1AUDIOCHANNELPOOLDic.Add(domainGuid, test);
+                USE1AUDIOCHANNELPOOLDic.Add(domainGuid, value);
             }
             CLogger.Info("return " + USE1AUDIOCHANNELPOOLDic[domainGuid]);
             return USE1AUDIOCHANNELPOOLDic[domainGuid];
@@ -261,13 +256,12 @@ namespace Telvirex.TWS.MediaService
             }
             if (!SHAREDDIRECTORYDic.ContainsKey(domainGuid))
             {
-                string test = "";
-                test = CContext.Controllers.Parameters.GetValue<string>(
+                string value = CContext.Controllers.Parameters.GetValue<string>(
                     "SHAREDDIRECTORY",
                     "",
                     domainGuid,
                     CTwsApplicationsGuids.Parse(CTwsApplicationsGuids.MSR));
-                SHAREDDIRECTORYDic.Add(domainGuid, test);
+                SHAREDDIRECTORYDic.Add(domainGuid, value);
             }
             CLogger.Info("return " + SHAREDDIRECTORYDic[domainGuid]);
             return SHAREDDIRECTORYDic[domainGuid];
@@ -281,13 +275,12 @@ namespace Telvirex.TWS.MediaService
             }
             if (!CONFERENCESERVERDIRECTORYDic.ContainsKey(domainGuid))
             {
-                string test = "";
-                test = CContext.Controllers.Parameters.GetValue<string>(
+                string value = CContext.Controllers.Parameters.GetValue<string>(
                     "CONFERENCESERVERDIRECTORY",
                     "",
                     domainGuid,
                     CTwsApplicationsGuids.Parse(CTwsApplicationsGuids.MSR));
-                CONFERENCESERVERDIRECTORYDic.Add(domainGuid, test);
+                CONFERENCESERVERDIRECTORYDic.Add(domainGuid, value);
             }
             CLogger.Info("return " + CONFERENCESERVERDIRECTORYDic[domainGuid]);
             return CONFERENCESERVERDIRECTORYDic[domainGuid];
