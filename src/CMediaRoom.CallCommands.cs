@@ -41,7 +41,7 @@ namespace Telvirex.TWS.MediaService
             int iRet = (int)EError.RET_CODE_UNEXPECTED;
             if (_genericMonitor != null)
             {
-                genEvts = waitForCallEventInternal(1, EConnectionState.CTI_CONNECTION_STATE_ALERTING, timeout, _currentWaitEventId, "");
+                genEvts = waitForCallEventInternal((int)EClass.cdAudioCall, EConnectionState.CTI_CONNECTION_STATE_ALERTING, timeout, _currentWaitEventId, "");
                 // A null result or a failed DELIVERED means the expected call never showed up.
                 if (genEvts == null || (genEvts.Length > 0) && genEvts[genEvts.Length - 1] != null && !genEvts[genEvts.Length - 1]._success && genEvts[genEvts.Length - 1]._eventType == EGenericMediaDeviceEventType.CTI_EVENT_DELIVERED)
                 {
@@ -483,7 +483,7 @@ namespace Telvirex.TWS.MediaService
             {
                 // Waits at most a fixed 30000 ms, whatever timeout the caller passed, for the
                 // consultation events tied to the previous active connection id.
-                waitForConsultationCallEventInternal(1, 30000, keyCons, (string)obj);
+                waitForConsultationCallEventInternal((int)EClass.cdAudioCall, 30000, keyCons, (string)obj);
             }
             catch (Exception ex)
             {
@@ -516,7 +516,7 @@ namespace Telvirex.TWS.MediaService
                 conId = "";
                 // The wait id is the key registered by the calling method. It must still be
                 // registered here or no events reach this wait.
-                genEvts = waitForCallEventInternal(1, state, TimeOut - System.Convert.ToInt32(t.TotalMilliseconds), _currentWaitEventId, "");
+                genEvts = waitForCallEventInternal((int)EClass.cdAudioCall, state, TimeOut - System.Convert.ToInt32(t.TotalMilliseconds), _currentWaitEventId, "");
                 conId = CGenericCCo.GetActiveConnectionId(CurrentCco);
 
                 if (genEvts != null && genEvts.Length > 0 && genEvts[genEvts.Length - 1] != null)
@@ -846,7 +846,7 @@ namespace Telvirex.TWS.MediaService
                 SetLastDeviceAction(false);
                 // Intrusion confirmation uses a fixed 500 ms wait, independent of any caller
                 // timeout.
-                genEvts = waitForCallEventInternal(1, EConnectionState.CTI_CONNECTION_STATE_ESTABLISHED, 500, _currentWaitEventId, "");
+                genEvts = waitForCallEventInternal((int)EClass.cdAudioCall, EConnectionState.CTI_CONNECTION_STATE_ESTABLISHED, 500, _currentWaitEventId, "");
 
                 if (genEvts == null || (genEvts.Length > 0) && genEvts[genEvts.Length - 1] != null && !genEvts[genEvts.Length - 1]._success && genEvts[genEvts.Length - 1]._eventType == EGenericMediaDeviceEventType.CTI_EVENT_DELIVERED)
                 {
@@ -1093,7 +1093,7 @@ namespace Telvirex.TWS.MediaService
 
                     // Waits up to TimeOut for the alerting state. The checks below apply the same
                     // rules as in AutoAnswerCallQueued.
-                    genEvts = waitForCallEventInternal(1, EConnectionState.CTI_CONNECTION_STATE_ALERTING, TimeOut, _currentWaitEventId, "");
+                    genEvts = waitForCallEventInternal((int)EClass.cdAudioCall, EConnectionState.CTI_CONNECTION_STATE_ALERTING, TimeOut, _currentWaitEventId, "");
                     if (genEvts == null || (genEvts.Length > 0) && genEvts[genEvts.Length - 1] != null && !genEvts[genEvts.Length - 1]._success && genEvts[genEvts.Length - 1]._eventType == EGenericMediaDeviceEventType.CTI_EVENT_DELIVERED)
                     {
                         iRet = (int)EError.RET_CODE_MEDIA_TR_MEDIADEVICE_CALL_NOTFOUND;

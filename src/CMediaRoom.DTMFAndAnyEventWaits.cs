@@ -618,7 +618,7 @@ namespace Telvirex.TWS.MediaService
         {
             // This waits for an INCOMING call state on connection 1. A null result queues nothing
             // and does not wake the main wait.
-            CGenericMediaDeviceEvent[] b = waitForCallEvent(1, EConnectionState.INCOMING, Convert.ToInt32(timeout));
+            CGenericMediaDeviceEvent[] b = waitForCallEvent((int)EClass.cdAudioCall, EConnectionState.INCOMING, Convert.ToInt32(timeout));
             if (b != null)
             {
                 QueueANYEvent(b);
@@ -639,7 +639,7 @@ namespace Telvirex.TWS.MediaService
         private void ThreadTargetVoiceEvt(Object timeout)
         {
             // This waits for the voice STOP event on connection 1.
-            CGenericMediaDeviceEvent[] b = WaitForVoiceEvent(1, EGenericVoiceEvent.STOP, Convert.ToInt32(timeout));
+            CGenericMediaDeviceEvent[] b = WaitForVoiceEvent((int)EClass.cdVoice, EGenericVoiceEvent.STOP, Convert.ToInt32(timeout));
             if (b != null)
             {
                 QueueANYEvent(b);

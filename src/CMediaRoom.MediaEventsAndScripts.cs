@@ -949,7 +949,7 @@ namespace Telvirex.TWS.MediaService
                 }
 
                 
-                evts = waitForCallEventInternal(1, EConnectionState.Established, timeout, _currentWaitEventId);
+                evts = waitForCallEventInternal((int)EClass.cdAudioCall, EConnectionState.Established, timeout, _currentWaitEventId);
                 // A null result, or a failed call event as the last entry, counts as no answer.
                 if (evts == null || (evts.Length > 0 && evts[evts.Length - 1] != null && evts[evts.Length - 1]._success == false && evts[evts.Length - 1]._eventType == EGenericMediaDeviceEventType.GMET_Call))
                 {
