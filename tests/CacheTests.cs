@@ -11,7 +11,7 @@ using Xunit;
 namespace MediaService.Tests
 {
     /// <summary>
-    /// The caches and helpers (jobs 18-22). The caches are process-wide singletons: each test uses
+    /// The caches and helpers. The caches are process-wide singletons: each test uses
     /// its own device numbers, room ids and conference ids.
     /// </summary>
     public class CacheTests
@@ -70,10 +70,10 @@ namespace MediaService.Tests
             }
         }
 
-        // ---------------------------------------------------------------- job 18: sessions
+        // ---------------------------------------------------------------- sessions
 
         [Fact]
-        public void Job18_SessionBoundToARoomAcceptsOneCallFromItsNumberAndKnowsItsUserAndCalls()
+        public void SessionBoundToARoomAcceptsOneCallFromItsNumberAndKnowsItsUserAndCalls()
         {
             var rooms = new CTestRooms();
             CMediaRoom room = rooms.Booked("2001");
@@ -200,10 +200,10 @@ namespace MediaService.Tests
             }
         }
 
-        // ---------------------------------------------------------------- job 19: conferences
+        // ---------------------------------------------------------------- conferences
 
         [Fact]
-        public void Job19_ConferenceGivesConfereesCodesAndAChannelAndGoesWhenTheLastLeaves()
+        public void ConferenceGivesConfereesCodesAndAChannelAndGoesWhenTheLastLeaves()
         {
             string id = Conferences.GetNewConferenceId(Domain);
             Assert.True(Guid.TryParse(id, out _));
@@ -379,10 +379,10 @@ namespace MediaService.Tests
             Conferences.RemoveConferenceId(unflagged);
         }
 
-        // ---------------------------------------------------------------- job 20: event queue
+        // ---------------------------------------------------------------- event queue
 
         [Fact]
-        public void Job20_EventQueueReplaysRecentEventsToANewSessionAndDropsThemAfterOneSecond()
+        public void EventQueueReplaysRecentEventsToANewSessionAndDropsThemAfterOneSecond()
         {
             var queue = new EventQueue<CGenericMediaDeviceEvent>("test", "dev-q");
             queue.Register("dev-q", "s1");
@@ -426,7 +426,7 @@ namespace MediaService.Tests
             Assert.Null(queue.DeQueueEvents("dev-u", "s1"));
         }
 
-        // ---------------------------------------------------------------- job 21: double delivery
+        // ---------------------------------------------------------------- double delivery
 
         private static CGenericCCo Cco(ECCoState state, EConnectionState connectionState, string callLogId)
         {
@@ -440,7 +440,7 @@ namespace MediaService.Tests
         }
 
         [Fact]
-        public void Job21_ConnectedCallIsAuthorizedOnceInThreeSeconds()
+        public void ConnectedCallIsAuthorizedOnceInThreeSeconds()
         {
             var list = new DoubleDeliveredEvtsList();
             Assert.True(list.Authorized(new[] { Cco(ECCoState.CCS_DONE, EConnectionState.Established, "log-21") }));
@@ -485,12 +485,12 @@ namespace MediaService.Tests
             Assert.Equal(authorized, list.Authorized(Cco(state, connectionState, callLogId)));
         }
 
-        // ---------------------------------------------------------------- job 22: one at a time
+        // ---------------------------------------------------------------- one at a time
 
         [Fact]
-        public void Job22_NamedOperationRunsOnceUntilItsTimeoutFreesIt()
+        public void NamedOperationRunsOnceUntilItsTimeoutFreesIt()
         {
-            string name = "job22-" + Guid.NewGuid();
+            string name = "operation-" + Guid.NewGuid();
             Assert.True(CJustOneThingAtTheMoment.Start(name, 300));
             Assert.False(CJustOneThingAtTheMoment.Start(name, 300));
             Assert.True(CJustOneThingAtTheMoment.Start(name + "-other", 300));

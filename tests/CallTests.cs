@@ -16,7 +16,7 @@ namespace MediaService.Tests
     public class CallTests
     {
         [Fact]
-        public void Job01_IncomingCallIsAcceptedQueuedAndForwardedToTheMonitoringApplication()
+        public void IncomingCallIsAcceptedQueuedAndForwardedToTheMonitoringApplication()
         {
             var rooms = new CTestRooms();
             CMediaRoom room = rooms.Booked("2001");
@@ -39,7 +39,7 @@ namespace MediaService.Tests
         }
 
         [Fact]
-        public async Task Job02_AnswerCallQueuedAndItsWaitsAnswerTheOfferedCall()
+        public async Task AnswerCallQueuedAndItsWaitsAnswerTheOfferedCall()
         {
             var rooms = new CTestRooms();
             CMediaRoom r1 = rooms.Booked("2001");
@@ -63,7 +63,7 @@ namespace MediaService.Tests
         }
 
         [Fact]
-        public void Job03_PlaceCallsReachTheFarEnd()
+        public void PlaceCallsReachTheFarEnd()
         {
             var rooms = new CTestRooms();
             CMediaRoom r1 = rooms.Booked("2001");
@@ -107,7 +107,7 @@ namespace MediaService.Tests
         }
 
         [Fact]
-        public void Job04_RejectAndClearEndTheCall()
+        public void RejectAndClearEndTheCall()
         {
             var rooms = new CTestRooms();
             CMediaRoom r1 = rooms.Booked("2001");
@@ -152,7 +152,7 @@ namespace MediaService.Tests
         }
 
         [Fact]
-        public void Job05_HoldRetrieveAndReconnectTheCall()
+        public void HoldRetrieveAndReconnectTheCall()
         {
             var rooms = new CTestRooms();
             CMediaRoom room = rooms.Booked("2001");
@@ -182,7 +182,7 @@ namespace MediaService.Tests
         }
 
         [Fact]
-        public void Job06_ConsultTransferDivertAndConferenceTheCall()
+        public void ConsultTransferDivertAndConferenceTheCall()
         {
             var rooms = new CTestRooms();
             CMediaRoom r1 = rooms.Booked("2001");
@@ -234,7 +234,7 @@ namespace MediaService.Tests
         }
 
         [Fact]
-        public void Job07_IntrudeAndListen()
+        public void IntrudeAndListen()
         {
             var rooms = new CTestRooms();
             CMediaRoom r1 = rooms.Booked("2001");

@@ -14,7 +14,7 @@ using Xunit;
 namespace MediaService.Tests
 {
     /// <summary>
-    /// Play, record, digits, the waits and video of a room with a call up (jobs 8, 9, 10, 11, 13).
+    /// Play, record, digits, the waits and video of a room with a call up.
     /// </summary>
     public class MediaTests : IDisposable
     {
@@ -33,10 +33,10 @@ namespace MediaService.Tests
             try { Directory.Delete(_dir, true); } catch (IOException) { }
         }
 
-        #region Jobs
+        #region The media commands on a call
 
         [Fact]
-        public void Job08_StartPlaySyncPlaysThePromptOfTheDataDirectoryToItsEnd()
+        public void StartPlaySyncPlaysThePromptOfTheDataDirectoryToItsEnd()
         {
             CMediaRoom room = CallUp("2001", out Spy spy);
             Stopwatch sw = Stopwatch.StartNew();
@@ -53,7 +53,7 @@ namespace MediaService.Tests
         }
 
         [Fact]
-        public void Job09_StartRecordWithBeepRecordsIntoANewFolderAndStopRecordGivesTheMp3AndItsDuration()
+        public void StartRecordWithBeepRecordsIntoANewFolderAndStopRecordGivesTheMp3AndItsDuration()
         {
             CMediaRoom room = CallUp("2001", out Spy spy);
             string target = Path.Combine(_dir, "box", "msg.mp3");
@@ -75,7 +75,7 @@ namespace MediaService.Tests
         }
 
         [Fact]
-        public void Job10_WaitForDTMFEventReturnsTheDigitsCollectedInBandForWaitForDTMFAsync()
+        public void WaitForDTMFEventReturnsTheDigitsCollectedInBandForWaitForDTMFAsync()
         {
             CMediaRoom room = CallUp("2001", out Spy spy);
 
@@ -92,7 +92,7 @@ namespace MediaService.Tests
         }
 
         [Fact]
-        public void Job11_TheCallAndVoiceWaitsReturnTheEventTheyWaitFor()
+        public void TheCallAndVoiceWaitsReturnTheEventTheyWaitFor()
         {
             CMediaRoom room = _t.Booked("2401");
             room.StartDeviceMonitorEvent("user-2401");
@@ -118,7 +118,7 @@ namespace MediaService.Tests
         }
 
         [Fact]
-        public void Job13_AddVideoOnCallAndStopVideoOnCallTurnTheVideoOfTheCallOnAndOff()
+        public void AddVideoOnCallAndStopVideoOnCallTurnTheVideoOfTheCallOnAndOff()
         {
             CMediaRoom room = CallUp("2001", out Spy spy);
             string connection = room.GetCurrentCco().GetActiveConnectionId();

@@ -14,8 +14,8 @@ using Xunit;
 namespace MediaService.Tests
 {
     /// <summary>
-    /// Conferences, booking and session, scripts, events to applications and the device (jobs 12,
-    /// 14, 15, 16, 17), on fresh rooms for each test.
+    /// Conferences, booking and session, scripts, events to applications and the device, on fresh
+    /// rooms for each test.
     /// </summary>
     public class RoomTests : IDisposable
     {
@@ -133,10 +133,10 @@ namespace MediaService.Tests
 
         #endregion
 
-        #region Job 12: conferences
+        #region Conferences
 
         [Fact]
-        public void Job12_ConferenceIsAnnouncedJoinedMutedAndLeft()
+        public void ConferenceIsAnnouncedJoinedMutedAndLeft()
         {
             CMediaRoom room = InCall("2001");
             string conf = NewConference(false);
@@ -262,10 +262,10 @@ namespace MediaService.Tests
 
         #endregion
 
-        #region Job 14: booking and session
+        #region Booking and session
 
         [Fact]
-        public void Job14_SessionIdBookingAcceptFiltersAndMonitorUserGoThroughTheSession()
+        public void SessionIdBookingAcceptFiltersAndMonitorUserGoThroughTheSession()
         {
             CMediaRoom room = _rooms.Room("2002");
             string id = room.GetNewId();
@@ -342,10 +342,10 @@ namespace MediaService.Tests
 
         #endregion
 
-        #region Job 15: scripts
+        #region Scripts
 
         [Fact]
-        public void Job15_MailScriptRecordsTheCallerAfterTheBipUntilHashThenHangsUp()
+        public void MailScriptRecordsTheCallerAfterTheBipUntilHashThenHangsUp()
         {
             CMediaRoom room = MailRoom();
             room.SetDeviceScript(EScriptStartEvent.OnCIN, EScriptType.TWS_Script, "");
@@ -415,10 +415,10 @@ namespace MediaService.Tests
 
         #endregion
 
-        #region Job 16: events to applications
+        #region Events to applications
 
         [Fact]
-        public void Job16_CallEventsGoToTheMonitoringUserAndToTheVisConference()
+        public void CallEventsGoToTheMonitoringUserAndToTheVisConference()
         {
             CMediaRoom room = _rooms.Booked("2401");
             room.StartDeviceMonitorEvent("user-16");
@@ -498,10 +498,10 @@ namespace MediaService.Tests
 
         #endregion
 
-        #region Job 17: device
+        #region Device
 
         [Fact]
-        public void Job17_DeviceStateFollowsTheCallResetDropsItAndShutDownLeavesThePbx()
+        public void DeviceStateFollowsTheCallResetDropsItAndShutDownLeavesThePbx()
         {
             CMediaRoom room = _rooms.Booked("2002");
             Assert.True(room.IsCurrentCCOFree);
@@ -554,7 +554,7 @@ namespace MediaService.Tests
         }
 
         [Fact]
-        public void Job17_SettingsReadersTakeTheDomainsParametersOrTheirDefaults()
+        public void SettingsReadersTakeTheDomainsParametersOrTheirDefaults()
         {
             Assert.Equal("2001", CMediaRoom.GetSettingsValueMSRHEADCHANNEL(Domain));
             Assert.Equal("2101", CMediaRoom.GetSettingsValueMALHEADCHANNEL(Domain));

@@ -15,7 +15,7 @@ using Xunit;
 namespace MediaService.Tests
 {
     /// <summary>
-    /// The start (job 23): MediaService.exe run as its users run it, called through .NET Remoting.
+    /// The start: MediaService.exe run as its users run it, called through .NET Remoting.
     /// </summary>
     public class StartTests
     {
@@ -43,7 +43,7 @@ namespace MediaService.Tests
         }
 
         [Fact]
-        public void Job23_MediaServiceExePublishesTheRoomsAndPlaysTheNetworkFromItsConsole()
+        public void MediaServiceExePublishesTheRoomsAndPlaysTheNetworkFromItsConsole()
         {
             string dir = AppDomain.CurrentDomain.BaseDirectory;
             int port = FreePort();
