@@ -162,8 +162,7 @@ namespace Telvirex.TWS.MediaService
             // The search for a free key starts at the current count and moves up until an unused
             // key is found. Keys are removed when their queue empties, so gaps can appear. For
             // example, with keys {0, 2} the count is 2, 2 is taken, and the new key is 3.
-            int key = -1;
-            key = dicQueueCCoEvtsList.Count;
+            int key = dicQueueCCoEvtsList.Count;
             while (dicQueueCCoEvtsList.ContainsKey(key))
             {
                 key++;

@@ -76,8 +76,7 @@ namespace Telvirex.TWS.MediaService
                         // copy of the event in its own queue.
                         foreach (string k in _dicSessionEvtsList[device].Keys)
                         {
-                            Queue<T> q = null;
-                            q = _dicSessionEvtsList[device][k];
+                            Queue<T> q = _dicSessionEvtsList[device][k];
                             q.Enqueue(obj);
                             // A T that is not a CGenericMediaDeviceEvent makes evt null, and the
                             // trace below then throws on evt._eventType.
@@ -98,8 +97,7 @@ namespace Telvirex.TWS.MediaService
                         Register(device, "***");
                         foreach (string k in _dicSessionEvtsList[device].Keys)
                         {
-                            Queue<T> q = null;
-                            q = _dicSessionEvtsList[device][k];
+                            Queue<T> q = _dicSessionEvtsList[device][k];
                             q.Enqueue(obj);
                             CGenericMediaDeviceEvent evt = obj as CGenericMediaDeviceEvent;
                             ClTrace.WriteLine("EventQueue->EnQueueEvents() *** done count = {0} - key={1} - eventType={2}", _dicSessionEvtsList[device].Count, k, evt._eventType);
